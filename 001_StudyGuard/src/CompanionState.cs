@@ -1,0 +1,7 @@
+namespace StudyGuard
+{
+    /// <summary>
+    /// Outcome of a companion launch request.
+    /// </summary>
+    public enum CompanionState { Running, Started, Unavailable }
+}
