@@ -59,7 +59,7 @@ namespace StudyGuard
         internal ParentReleaseWindow(Func<GuardRequest, GuardResponse> requestSender)
         {
             send = requestSender;
-            Title = "解除限制 · 启航守护";
+            Title = "解除限制 · 珅泽守护";
             Width = 430;
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;

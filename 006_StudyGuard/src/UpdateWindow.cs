@@ -181,7 +181,10 @@ namespace StudyGuard
                 secret = null;
                 if (!auth.Ok || string.IsNullOrEmpty(auth.Token)) throw new InvalidOperationException(auth.Error ?? "家长验证失败。");
                 var current = await Task.Run(() => client.Send(new GuardRequest { Command = "checkParent", Token = auth.Token }));
-                if (!current.Ok || current.Snapshot == null) throw new InvalidOperationException(current.Error ?? "家长会话验证失败。");
+                // The token served only this check (the updater verifies the password itself), so
+                // it is logged out like every other short-lived login.
+                await Task.Run(() => client.Send(new GuardRequest { Command = "logout", Token = auth.Token }));
+                if (!current.Ok || current.Snapshot == null) throw new InvalidOperationException(current.Error ?? "家长身份核对失败。");
                 if (!current.Snapshot.IsService) throw new InvalidOperationException("便携试用版不支持在线替换，请先使用正式安装版。");
                 if (current.Snapshot.Mode != "idle" || current.Snapshot.Maintenance) throw new InvalidOperationException("请先结束课堂并解除锁定，再下载更新。");
                 var baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenveraStudyGuard", "Updates");
