@@ -111,3 +111,11 @@ public sealed class VisionSettingsPanel : StackPanel {
   catch(Exception e){if(!closed)feedback.Text="设置未保存："+e.Message;} finally{busy=false;ApplyAvailability();}
  }
 }}
+namespace StudyGuard {
+/// <summary>
+/// What the vision panel asks to save: the switch, the browser source, the app ids it showed and
+/// those of them ticked (ids it did not show are left as they are).
+/// </summary>
+public sealed class VisionSettingsChange{
+ public bool Enabled;public bool Browser;public System.Collections.Generic.List<string> VisibleAppIds;public System.Collections.Generic.List<string> SelectedAppIds;
+}}
