@@ -98,7 +98,7 @@ public class GuardHost {
      // The service lets any signed-in user read and write. The portable agent allows only its own
      // user.
      security.AddAccessRule(new PipeAccessRule(service?new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid,null):WindowsIdentity.GetCurrent().User,service?PipeAccessRights.ReadWrite:PipeAccessRights.FullControl,AccessControlType.Allow));
-     using(var pipe=new NamedPipeServerStream(pipeName,PipeDirection.InOut,8,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,65536,65536,security)) {
+     using(var pipe=NamedPipeServerStreamAcl.Create(pipeName,PipeDirection.InOut,8,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,65536,65536,security)) {
       pipe.WaitForConnection();
       // An unresponsive client is cut off after 6 seconds by disposing the pipe, which breaks the
       // blocking read or write.
