@@ -72,18 +72,17 @@ namespace StudyGuard
         private GuardResponse SmsStart(GuardRequest request, DateTime now, bool registration)
         {
             if (jobs.Values.Any(j => j.Result == null)) return Fail("上一条短信请求还在处理，请稍候。");
-            var device = Device();
-            var body = new SmsAuthRequest { DeviceId = device.DeviceId, DeviceSecret = device.DeviceSecret, RequestId = Guid.NewGuid().ToString("N") };
             if (registration)
             {
                 if (Bound) return Fail("此电脑已绑定家长手机，请直接登录。");
                 if (request.Value == null || !Regex.IsMatch(request.Value, "\\A1[3-9][0-9]{9}\\z")) return Fail("请输入正确的 11 位家长手机号。");
                 // Binding a phone to a computer that has a password needs the parent signed in.
                 if (Initialized && !Valid(request.Token, now, true)) return Fail(SessionExpired);
-                body.Phone = request.Value;
             }
             else if (!Bound) return Fail("这台电脑尚未绑定家长手机，请先注册。");
-            string phone = body.Phone;
+            string phone = registration ? request.Value : null;
+            var device = Device();
+            var body = new SmsAuthRequest { DeviceId = device.DeviceId, DeviceSecret = device.DeviceSecret, Phone = phone, RequestId = Guid.NewGuid().ToString("N") };
             challenge = null;
             return StartJob(() =>
             {
