@@ -94,10 +94,16 @@ namespace StudyGuard
             }
         }
 
+        /// <summary>
+        /// Opens the installed Start-menu shortcut (StudyGuard.exe --installed) through the shell, so
+        /// the app runs as the signed-in user rather than elevated like the setup.
+        /// </summary>
         public static void OpenInstalledApp()
         {
-            string app = Path.Combine(InstallDir, "StudyGuard.exe");
-            Process.Start(new ProcessStartInfo(app, "--installed") { UseShellExecute = false, WorkingDirectory = InstallDir }).Dispose();
+            string explorer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+            string shortcut = Shortcuts()[0];
+            if (!File.Exists(shortcut)) throw new FileNotFoundException("开始菜单中没有珅泽守护的快捷方式，请先修复。", shortcut);
+            Process.Start(new ProcessStartInfo(explorer, "\"" + shortcut + "\"") { UseShellExecute = false }).Dispose();
         }
 
         private static void Deploy(string install, bool createDesktopShortcut, Action<string> report)
@@ -202,13 +208,12 @@ namespace StudyGuard
         /// <summary>Runs sc.exe with the given arguments; a non-zero exit is an error.</summary>
         private static void ServiceControl(params string[] arguments)
         {
-            var start = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe")) { UseShellExecute = false, CreateNoWindow = true };
             foreach (string argument in arguments) start.ArgumentList.Add(argument);
             using (var process = Process.Start(start))
             {
-                string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                if (process.ExitCode != 0) throw new InvalidOperationException("守护服务设置失败：" + output.Trim());
+                if (process.ExitCode != 0) throw new InvalidOperationException("守护服务设置失败（sc " + arguments[0] + " 返回 " + process.ExitCode + "）。");
             }
         }
 
@@ -239,7 +244,7 @@ namespace StudyGuard
     {
         public static string FailureMessage(Exception error)
         {
-            return "未能打开珅泽守护：" + error.Message + " 请从开始菜单的“珅泽守护”快捷方式打开。";
+            return "未能打开珅泽守护：" + error.Message;
         }
     }
 }
