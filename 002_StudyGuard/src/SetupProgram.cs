@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using StudyGuard.Updates;
@@ -43,7 +44,7 @@ namespace StudyGuard
             string full = Path.GetFullPath(path);
             if (Path.GetPathRoot(full).TrimEnd('\\', '/') == full.TrimEnd('\\', '/')) return "不能直接安装到磁盘根目录。";
             // Uninstall removes the whole folder, so it must be new, empty, or hold this program.
-            if (Directory.Exists(full) && Directory.EnumerateFileSystemEntries(full).GetEnumerator().MoveNext() && !File.Exists(Path.Combine(full, "StudyGuard.exe")))
+            if (Directory.Exists(full) && Directory.EnumerateFileSystemEntries(full).Any() && !File.Exists(Path.Combine(full, "StudyGuard.exe")))
                 return "所选文件夹不是空文件夹，请另选安装位置。";
             return null;
         }
