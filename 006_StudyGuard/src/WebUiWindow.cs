@@ -405,7 +405,7 @@ namespace StudyGuard
             // The release dialog is modal and does not take the command lock.
             release.Click += delegate
             {
-                var gate = new ParentReleaseWindow(client) { Owner = this };
+                var gate = new ParentReleaseWindow(client.Send) { Owner = this };
                 gate.ShowDialog();
             };
             panel.Children.Add(release);
@@ -645,7 +645,7 @@ namespace StudyGuard
             List<ClassroomCheck> checks;
             // Runs off the UI thread; a thrown exception becomes an error reply rather than a
             // start.
-            try { checks = await Task.Run(() => ClassroomPreflight.Inspect(config)); }
+            try { checks = await Task.Run(() => ClassroomChecks.Inspect(config)); }
             catch (Exception ex)
             {
                 reply.Ok = false;
@@ -981,7 +981,7 @@ namespace StudyGuard
                 reply.Error = "需要家长验证后才能修改密码。";
                 return;
             }
-            var gate = new PasswordChangeWindow(client) { Owner = this };
+            var gate = new PasswordChangeWindow(client.Send) { Owner = this };
             bool? result = gate.ShowDialog();
             if (result != true)
             {
@@ -1231,7 +1231,7 @@ namespace StudyGuard
             }
             else
             {
-                var gate = new ParentGateWindow(client) { Owner = this };
+                var gate = new ParentGateWindow(client.Send) { Owner = this };
                 bool? result = gate.ShowDialog();
                 // Closing or cancelling the dialog means not authorized.
                 if (result != true) return false;
