@@ -8,6 +8,7 @@ var webview = window.chrome.webview;
 var sequence = 0;
 var waiting = {};
 var snapshot = null;
+var lastReply = {};
 var configText = '';
 var usageOffset = 0;
 
@@ -248,7 +249,6 @@ function phoneReady(reply) {
   return reply.PhoneBound || !!(snapshot && snapshot.ParentRegistered);
 }
 
-var lastReply = {};
 function renderPhone(reply, config) {
   lastReply = reply;
   $('phone').textContent = reply.PhoneBound ? '（' + (reply.PhoneMasked || '已绑定手机') + '）' : '（未绑定手机）';
