@@ -96,26 +96,6 @@ public sealed partial class MainWindow : Window {
         return 2;
     }
 
-    /// <summary>
-    /// A positive minutes value sends a temporary_override for that many minutes. Zero or a
-    /// negative value sends save_site_rule instead, which stores a standing rule. The state
-    /// returned by whichever call succeeds replaces snapshot.
-    /// </summary>
-    private async System.Threading.Tasks.Task SetAllowance(string id, bool site, int minutes) {
-        string error = null;
-        try {
-            if (minutes > 0) {
-                snapshot = await Native.Request("temporary_override", new Dictionary<string, object> { { "class_id", id }, { "target_is_site", site }, { "target", id }, { "minutes", minutes } }, null);
-            } else {
-                snapshot = await Native.Request("save_site_rule", new Dictionary<string, object> { { "class_id", id }, { "name", id }, { "host", id }, { "site_kind", 0 }, { "enabled", true }, { "note", "" } }, null);
-            }
-        } catch (Exception ex) { error = ex.Message; }
-        // Refresh runs even when the request failed, so the page shows whatever snapshot holds
-        // now; the error is shown only after the redraw.
-        Refresh();
-        if (error != null) Notify("操作没有完成：" + error);
-    }
-
     private static string AllowanceError(string value, bool site, GuardConfig config) {
         bool conflict = site
             ? MonitorRules.BlocksSite("https://" + value, config)
@@ -387,7 +367,7 @@ public sealed partial class MainWindow : Window {
                 config.MonitorGames = gamesBox.IsChecked == true;
                 config.MonitorAI = aiBox.IsChecked == true;
             },
-            Saved = () => { savedVideo = videoBox.IsChecked == true; savedGames = gamesBox.IsChecked == true; savedAi = aiBox.IsChecked == true; },
+            Saved = () => { savedVideo = videoBox.IsChecked == true; savedGames = gamesBox.IsChecked == true; savedAi = aiBox.IsChecked == true; videoDirty = gamesDirty = aiDirty = false; },
             Refresh = () => {
                 if (videoDirty || gamesDirty || aiDirty) return;
                 videoBox.IsChecked = savedVideo;
@@ -396,16 +376,11 @@ public sealed partial class MainWindow : Window {
             }
         };
         draft.Edits.Add(restrictionEdit);
-        // The lambda that copies the boxes into snapshot.Config and the single rules section are
-        // passed to SaveSimpleSettingSections. Exceptions are caught here so they do not escape
-        // the button handler.
+        // The edit is passed to SaveSimpleSettings. Exceptions are caught here so they do not
+        // escape the button handler.
         restrictions.Children.Add(SimpleSaveRow("保存限制", async () => {
             try {
-                await SaveSimpleSettingSections("限制内容", restrictionFeedback, () => {
-                        snapshot.Config.MonitorVideo = videoBox.IsChecked == true;
-                        snapshot.Config.MonitorGames = gamesBox.IsChecked == true;
-                        snapshot.Config.MonitorAI = aiBox.IsChecked == true;
-                }, new[] { new Req { Sections = "rules" } });
+                await SaveSimpleSettings(draft, restrictionEdit, "限制内容已保存。");
                 refreshRestrictions = true;
             } catch { }
         }, restrictionFeedback));
@@ -456,7 +431,7 @@ public sealed partial class MainWindow : Window {
                 config.WarningMode = mode.SelectedIndex == 0 ? "silent" : mode.SelectedIndex == 1 ? "visual" : "tts";
                 config.WarningVolume = (int)volume.Value;
             },
-            Saved = () => { savedMode = mode.SelectedIndex; savedVolume = (int)volume.Value; },
+            Saved = () => { savedMode = mode.SelectedIndex; savedVolume = (int)volume.Value; modeDirty = volumeDirty = false; },
             Refresh = () => {
                 if (modeDirty || volumeDirty) return;
                 mode.SelectedIndex = savedMode;
@@ -466,15 +441,7 @@ public sealed partial class MainWindow : Window {
         draft.Edits.Add(reminderEdit);
         responses.Children.Add(SimpleSaveRow("保存提醒", async () => {
             try {
-                // Mode and volume are read when the click runs, before the await, so edits made
-                // while the save is in progress do not change what the callback writes into
-                // snapshot.Config.
-                string warning = mode.SelectedIndex == 0 ? "silent" : mode.SelectedIndex == 1 ? "visual" : "tts";
-                int value = (int)volume.Value;
-                await SaveSimpleSettingSections("提醒方式", reminderFeedback, () => {
-                        snapshot.Config.WarningMode = warning;
-                        snapshot.Config.WarningVolume = value;
-                }, new[] { new Req { Sections = "warning" } });
+                await SaveSimpleSettings(draft, reminderEdit, "提醒方式已保存。");
                 refreshReminder = true;
             } catch { }
         }, reminderFeedback));
@@ -502,8 +469,8 @@ public sealed partial class MainWindow : Window {
         after.Items.Add("继续限制（在座提醒暂停）"); after.Items.Add("结束限制，进入休息");
         after.Items.Add("锁定电脑，等待家长解锁");
         // Stored values map to indexes as follows: study to 0, locked to 2, and anything else,
-        // including none or null, to 1. Apply and the save map back the same way, so an unknown
-        // stored value is saved as none.
+        // including idle or null, to 1. Apply maps back the same way, so an unknown stored
+        // value is saved as idle.
         after.SelectedIndex = snapshot.Config.AfterClassMode == "study" ? 0
             : snapshot.Config.AfterClassMode == "locked" ? 2 : 1;
         body.Children.Add(after);
@@ -556,7 +523,7 @@ public sealed partial class MainWindow : Window {
             Apply = config => {
                 config.AfterClassMode = after.SelectedIndex == 0
                     ? "study"
-                    : after.SelectedIndex == 2 ? "locked" : "none";
+                    : after.SelectedIndex == 2 ? "locked" : "idle";
                 config.AutoClassOnStartup = auto.IsChecked == true;
                 // Index 0 of the duration box means permanent. With auto-start on, it sets
                 // PermanentClassOnStartup, and ClassMinutes is stored as 0 whenever index 0 is
@@ -567,6 +534,7 @@ public sealed partial class MainWindow : Window {
             Saved = () => {
                 savedAfter = after.SelectedIndex; savedDuration = ClassDurationChoice.Minutes(duration);
                 savedAuto = auto.IsChecked == true;
+                afterDirty = autoDirty = durationDirty = false;
             },
             Refresh = () => {
                 // updateStartup is called explicitly, because assigning IsChecked a value it
@@ -581,21 +549,9 @@ public sealed partial class MainWindow : Window {
         draft.Edits.Add(learningEdit);
         body.Children.Add(SimpleSaveRow("保存学习安排", async () => {
             try {
-                // The values are computed before the await, using the same mappings as Apply. The
-                // save names both the class_completion and the startup sections. The finally block
-                // refreshes the study header whether the save completes or throws.
-                string value = after.SelectedIndex == 0
-                    ? "study"
-                    : after.SelectedIndex == 2 ? "locked" : "none";
-                bool update = auto.IsChecked == true;
-                bool permanent = update && duration.SelectedIndex == 0;
-                int minutes = duration.SelectedIndex == 0 ? 0 : ClassDurationChoice.Minutes(duration);
-                await SaveSimpleSettingSections("学习安排", feedback, () => {
-                        snapshot.Config.AfterClassMode = value;
-                        snapshot.Config.AutoClassOnStartup = update;
-                        snapshot.Config.PermanentClassOnStartup = permanent;
-                        snapshot.Config.ClassMinutes = minutes;
-                }, new[] { new Req { Sections = "class_completion" }, new Req { Sections = "startup" } });
+                // The finally block refreshes the study header whether the save completes or
+                // throws.
+                await SaveSimpleSettings(draft, learningEdit, "学习安排已保存；自动启动设置在下次后台启动时生效。");
                 refreshLearning = true;
             } finally { RefreshStudyHeaderSafely(); }
         }, feedback));
@@ -627,16 +583,17 @@ public sealed partial class MainWindow : Window {
             "设置", () => Navigate("监控事项"), draft));
         body.Children.Add(Text("画面识别与 AI 工具限制分开设置。开启后每 3 分钟抽检一次选定画面，仅供家长核对。",
             11, Muted, FontWeights.Normal, new Thickness(0, 10, 0, 18)));
-        // The diagnostics request replaces snapshot and redraws the page before the modal dialog
+        // The status request replaces snapshot and redraws the page before the modal dialog
         // opens, so the page behind the dialog already shows the new state. If the request fails,
         // the dialog is skipped and an error is shown.
         var checking = ActionButton("检查学习环境", async () => {
             try {
-                snapshot = await Native.Request("diagnostics", new Dictionary<string, object>());
-                Refresh();
+                if (preview) { PreviewNotice(); return; }
+                if (!Accept(await SendAsync(new GuardRequest { Command = "status", Token = token }))) return;
+                DrawPage();
                 var dialog = new DiagnosticsWindow(snapshot) { Owner = this };
                 dialog.ShowDialog();
-            } catch (Exception error) { Notify("学习环境检查没有完成：" + error.Message); }
+            } catch (Exception error) { Notice("学习环境检查没有完成：" + error.Message, true); }
         }, false);
         body.Children.Add(checking);
         body.Children.Add(Text("短信通知：账号注册和登录验证码可用。事件短信通知尚未接入；"

@@ -15,6 +15,52 @@ using System.Windows.Controls;
 namespace StudyGuard {
 public sealed partial class MainWindow : Window {
     private sealed partial class FormDialog : Window {
+        private readonly StackPanel main = new StackPanel();
+        private StackPanel fields;
+        /// <summary>
+        /// Runs when OK is pressed; a non-null message is shown and keeps the dialog open.
+        /// </summary>
+        public Func<string> Validation;
+        /// <summary>
+        /// Builds the title, the field stack and the cancel/OK row. OK closes with a true result
+        /// once Validation passes.
+        /// </summary>
+        public FormDialog(Window owner, string title, string subtitle){
+            fields = main;
+            Owner = owner; Title = title; Width = 520; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner; Background = Brush(BackgroundColor); FontFamily = owner.FontFamily;
+            StackPanel root = new StackPanel { Margin = new Thickness(30) }; Content = root;
+            root.Children.Add(Text(title, 22, Ink, FontWeights.Bold, new Thickness(0, 0, 0, 9)));
+            root.Children.Add(Text(subtitle, 12, Muted, FontWeights.Normal, new Thickness(0, 0, 0, 20)));
+            root.Children.Add(main);
+            TextBlock error = Text("", 11, "#B76A35", FontWeights.Normal, new Thickness(0, 0, 0, 12)); root.Children.Add(error);
+            StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            Button cancel = ActionButton("取消", delegate { DialogResult = false; }, false); cancel.IsCancel = true; actions.Children.Add(cancel);
+            Button ok = ActionButton("确定", delegate {
+                string problem = Validation == null ? null : Validation();
+                if (problem != null) { error.Text = problem; return; }
+                DialogResult = true;
+            }, true); ok.IsDefault = true; actions.Children.Add(ok); root.Children.Add(actions);
+        }
+        public TextBox AddText(string label, string value){
+            fields.Children.Add(Text(label, 11, Muted, FontWeights.Normal, new Thickness(0, 0, 0, 7)));
+            TextBox box = Input(value); box.Margin = new Thickness(0, 0, 0, 15); fields.Children.Add(box);
+            return box;
+        }
+        public CheckBox AddCheck(string label, bool value){
+            CheckBox box = new CheckBox { Content = label, IsChecked = value, FontSize = 13, Margin = new Thickness(0, 0, 0, 15) };
+            fields.Children.Add(box);
+            return box;
+        }
+        /// <summary>
+        /// Fields added until EndAdvanced go into a collapsed group under the given header.
+        /// </summary>
+        public void BeginAdvanced(string label){
+            StackPanel advanced = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
+            main.Children.Add(new Expander { Header = label, Content = advanced, Margin = new Thickness(0, 0, 0, 15) });
+            fields = advanced;
+        }
+        public void EndAdvanced(){ fields = main; }
         /// <summary>
         /// A muted label goes above the combo box, which lists the values in the given order and
         /// preselects the entry at index; the box is returned so the caller can read the choice

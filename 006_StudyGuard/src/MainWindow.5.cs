@@ -79,15 +79,6 @@ namespace StudyGuard
             });
         }
 
-        private async void AllowPage_Click(object sender, RoutedEventArgs e)
-        {
-            string initial = "";
-            // The form is prefilled with the current page only when the browser is visible and
-            // initialized. If reading Source throws InvalidOperationException, the field starts
-            // empty.
-            try { if (webView1.Visibility == Visibility.Visible && webView1.CoreWebView2 != null) initial = webView1.Source.AbsoluteUri; } catch (InvalidOperationException) { }
-            await EditTimedPage(initial);
-        }
         private async Task EditTimedPage(string initial)
         {
             await AsParent(async () =>
@@ -117,13 +108,6 @@ namespace StudyGuard
             });
         }
 
-        private async void RemoveSite_Click(object sender, RoutedEventArgs e)
-        {
-            // With nothing selected, the user only gets an informational notice and no dialog
-            // opens.
-            var selected = SelectedSite(); if (selected == null) { Notice("请先选择一个网站。"); return; }
-            await RemoveSite(selected);
-        }
         private async Task RemoveSite(SiteRule existing)
         {
             await AsParent(async () =>
@@ -134,11 +118,11 @@ namespace StudyGuard
             });
         }
 
-        private async void AddApp_Click(object sender, RoutedEventArgs e) { await EditApp(null, false); }
+        private async void AddApp_Click(object sender, RoutedEventArgs e) { await AddApp(null, false, null); }
         private async void AddInstalledApp_Click(object sender, RoutedEventArgs e) { await AddInstalledApp(); }
         private async Task AddInstalledApp()
         {
-            // The picked application is captured inside the AsParent callback. EditApp runs only
+            // The picked application is captured inside the AsParent callback. AddApp runs only
             // after that call returns, so the editor starts its own AsParent call instead of
             // nesting inside this one.
             InstalledApplication selected = null;
@@ -150,69 +134,8 @@ namespace StudyGuard
                 // synchronous.
                 await Task.FromResult(0);
             });
-            if (selected != null) await EditApp(null, false, selected);
+            if (selected != null) await AddApp(null, false, selected);
         }
-        private async void AddTemporaryApp_Click(object sender, RoutedEventArgs e) { await EditApp(null, true); }
-
-        /// <summary>
-        /// suggested only prefills the name and path of a new rule; an existing rule's own values
-        /// take precedence.
-        /// </summary>
-        private async Task EditApp(AppRule existing, bool temporary, InstalledApplication suggested = null)
-        {
-            await AsParent(async () =>
-            {
-                var f = new FormDialog(this, existing == null ? "添加学习应用" : "编辑学习应用", "只能填写学习应用；浏览器和社交软件会被拒绝。");
-                var name = f.AddText("应用名称", existing == null ? (suggested == null ? "" : suggested.DisplayName) : existing.Name);
-                var path = f.AddText("应用主程序路径", existing == null ? (suggested == null ? "" : suggested.ExecutablePath) : existing.Path);
-                var browse = new Button { Content = "浏览…", MinWidth = 72, Height = 30 };
-                // Browsing always replaces the path. It fills the name from the file name without
-                // extension only when the name is still blank.
-                browse.Click += delegate
-                {
-                    var dialog = new OpenFileDialog { Title = "选择学习应用主程序", Filter = "应用程序 (*.exe)|*.exe", CheckFileExists = true };
-                    if (dialog.ShowDialog(f) == true)
-                    {
-                        path.Text = dialog.FileName;
-                        if (string.IsNullOrWhiteSpace(name.Text)) name.Text = IOPath.GetFileNameWithoutExtension(dialog.FileName);
-                    }
-                };
-                FormDialog.AddWithBrowse(f, "路径指纹将记录：启动者、发布者、文件大小和指纹。更新后会再次校验。", browse);
-                f.BeginAdvanced("更多设置（有效期）");
-                var expiry = AddExpiryChoice(f, existing == null ? null : existing.ExpiresUtc, temporary);
-                var enabled = f.AddCheck("启用此应用", existing == null || existing.Enabled);
-                f.EndAdvanced();
-                // Both the name and the path are required. Only an enabled rule goes through
-                // AllowanceError, where false marks an application.
-                f.Validation = () => string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(path.Text) ? "请填写应用名称并选择应用主程序。"
-                    : (enabled.IsChecked == true ? AllowanceError(path.Text.Trim(), false, snapshot.Config) : null);
-                if (f.ShowDialog() != true) return;
-                var c = CloneConfig();
-                var rule = existing == null ? new AppRule { Id = Guid.NewGuid().ToString("N") } : c.Apps.First(a => a.Id == existing.Id);
-                rule.Name = string.IsNullOrWhiteSpace(name.Text) ? IOPath.GetFileNameWithoutExtension(path.Text) : name.Text.Trim();
-                rule.Path = path.Text.Trim();
-                rule.Enabled = enabled.IsChecked == true;
-                rule.ExpiresUtc = SelectedExpiry(expiry, existing == null ? null : existing.ExpiresUtc);
-                // The category check looks at both the path and the name. As with sites, a
-                // disabled rule skips it.
-                if (rule.Enabled && MonitorRules.BlocksApp(rule.Path, rule.Name, c))
-                { Notice("此应用受“" + MonitorRules.Label(MonitorRules.ClassifyApp(rule)) + "”限制。请先到“设置 → 限制内容”核对，再添加。", true); return; }
-                // Removes every rule with the same path, ignoring case, including the edited rule
-                // itself before it is re-added. This keeps one rule per path, so
-                // "C:\Apps\Tool.exe" replaces "c:\apps\tool.exe", and an edited rule moves to the
-                // end of the list.
-                c.Apps.RemoveAll(a => string.Equals(a.Path, rule.Path, StringComparison.OrdinalIgnoreCase));
-                c.Apps.Add(rule);
-                await SaveConfig(c, "学习应用已保存。");
-            });
-        }
-
-        private async void RemoveApp_Click(object sender, RoutedEventArgs e)
-        {
-            var selected = SelectedApp(); if (selected == null) { Notice("请先选择一个应用。"); return; }
-            if (MessageBox.Show(this, "从白名单移除“" + selected.Name + "”？", "移除应用", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-            // Deletes by Id from the copy, then saves that copy as the new configuration.
-            var c = CloneConfig(); c.Apps.RemoveAll(a => a.Id == selected.Id); await SaveConfig(c, "应用已移除。");
-        }
+        private async void AddTemporaryApp_Click(object sender, RoutedEventArgs e) { await AddApp(null, true, null); }
     }
 }

@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
     var config=CloneConfig();
     // The checks run off the UI thread on a copy of the config; only error-level results block the
     // start.
-    List<ClassroomCheck> checks=await Task.Run(()=>ClassroomCheckRunner.Run(config,false,"短信"));
+    List<ClassroomCheck> checks=await Task.Run(()=>ClassroomChecks.Inspect(config));
     if(checks.Any(c=>c.Level=="error"))
     {
      new ClassroomCheckWindow(this,checks).ShowDialog();

@@ -90,7 +90,7 @@ namespace StudyGuard
             learningSetupOpen = true;
             try
             {
-                await AsParent(Refresh);
+                await AsParent(OpenLearningSetupWindow);
             }
             finally
             {
@@ -101,16 +101,29 @@ namespace StudyGuard
             if (!startAfterLearningSetup.HasValue) return;
             var minutes = startAfterLearningSetup.Value;
             startAfterLearningSetup = null;
-            await ParentCommand("startClass", minutes, "学习已开始。");
+            await ParentAction("startClass", minutes, "学习已开始。");
+        }
+
+        /// <summary>
+        /// Shows the learning setup window, whose saver is CompleteDeviceLearning. A confirmed
+        /// save replaces the snapshot, and a requested start is kept for FinishDeviceLearningSetup.
+        /// </summary>
+        private Task OpenLearningSetupWindow()
+        {
+            var window = new LearningSetupWindow(snapshot, ApplicationCatalog.Scan, CompleteDeviceLearning) { Owner = this };
+            if (window.ShowDialog() != true) return Task.CompletedTask;
+            if (Accept(window.SavedResponse)) stateRevision++;
+            if (window.StartRequested) startAfterLearningSetup = window.SelectedMinutes;
+            return Task.CompletedTask;
         }
 
         /// <summary>
         /// This is an async void wrapper for use as a UI event handler; exceptions from
-        /// ChangePassword are not returned to any caller.
+        /// PasswordAsync are not returned to any caller.
         /// </summary>
         private async void ChangePasswordClicked()
         {
-            await ChangePassword();
+            await AsParent(PasswordAsync);
         }
 
         /// <summary>
@@ -221,7 +234,7 @@ namespace StudyGuard
             /// </summary>
             public async void SaveSimpleRestrictions()
             {
-                await window.SaveSimpleSetting(draft, restrictionEdit, "限制内容已保存。");
+                await window.SaveSimpleSettings(draft, restrictionEdit, "限制内容已保存。");
             }
 
             public void UpdateSimpleReminderVisibility()
@@ -297,7 +310,7 @@ namespace StudyGuard
 
             public async void SaveSimpleReminders()
             {
-                await window.SaveSimpleSetting(draft, reminderEdit, "提醒方式已保存。");
+                await window.SaveSimpleSettings(draft, reminderEdit, "提醒方式已保存。");
             }
         }
 

@@ -69,7 +69,7 @@ namespace StudyGuard
             await OpenUpdateWindow();
         }
 
-        sealed partial class DesignerLearningEdits
+        private sealed partial class SimpleLearningSettings
         {
             public void Clear()
             {
@@ -82,19 +82,19 @@ namespace StudyGuard
                     if(!afterDirty)
                     {
                         // Maps "study" to index 0 and "locked" to 2. Every other mode maps to 1.
-                        savedAfter=asb.snapshot.Config.AfterClassMode=="study"?0:asb.snapshot.Config.AfterClassMode=="locked"?2:1;
+                        savedAfter=window.snapshot.Config.AfterClassMode=="study"?0:window.snapshot.Config.AfterClassMode=="locked"?2:1;
                         after.SelectedIndex=savedAfter;
                     }
                     if(!autoDirty)
                     {
-                        savedAuto=asb.snapshot.Config.AutoClassOnStartup;
+                        savedAuto=window.snapshot.Config.AutoClassOnStartup;
                         auto.IsChecked=savedAuto;
                     }
                     if(!durationDirty)
                     {
                         // -1 encodes a permanent class on startup. Otherwise the saved value is
                         // ClassMinutes.
-                        savedDuration=asb.snapshot.Config.PermanentClassOnStartup?-1:asb.snapshot.Config.ClassMinutes;
+                        savedDuration=window.snapshot.Config.PermanentClassOnStartup?-1:window.snapshot.Config.ClassMinutes;
                         // The selected index is read before the source is cleared. Items are
                         // removed from the source before being added to duration, so no item sits
                         // in two collections.
@@ -105,7 +105,7 @@ namespace StudyGuard
             }
             public async void Save()
             {
-                await asb.SaveSimpleSettings(asb.draft,asb.learningEdit,"学习安排已保存；自动启动设置在下次后台启动时生效。");
+                await window.SaveSimpleSettings(draft,learningEdit,"学习安排已保存；自动启动设置在下次后台启动时生效。");
             }
         }
 
@@ -114,7 +114,7 @@ namespace StudyGuard
             if(preview){Notice("预览不扫描本机软件，也不访问学习网站。",false);return;}
             // Inspect runs on a pool thread against a cloned config. The dialog opens after the
             // await resumes.
-            await AsParent(async()=>{GuardConfig config=CloneConfig();List<ClassroomCheck> checks=await Task.Run(()=>ClassroomPreflight.Inspect(config));new ClassroomCheckWindow(this,checks).ShowDialog();});
+            await AsParent(async()=>{GuardConfig config=CloneConfig();List<ClassroomCheck> checks=await Task.Run(()=>ClassroomChecks.Inspect(config));new ClassroomCheckWindow(this,checks).ShowDialog();});
         }
 
         async void StartSimpleRepair()
@@ -142,14 +142,13 @@ namespace StudyGuard
             if(preview){Notice("预览不启动修复或卸载程序。",false);return;}
             await AsParent(async()=>
             {
-                string uninstall=System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Uninstall.exe");
+                string uninstall=System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"StudyGuard.Setup.exe");
                 if(!File.Exists(uninstall)){Notice("卸载程序缺失，请重新下载完整安装包并选择“修复”。",true);return;}
                 // Cancel is the default button. Any answer other than OK leaves without
                 // uninstalling.
                 if(System.Windows.MessageBox.Show("确定卸载 StudyGuard？需要输入启动密码，卸载程序会自行通过 Windows 授权弹窗。","StudyGuard 卸载",MessageBoxButton.OKCancel,MessageBoxImage.Warning,MessageBoxResult.Cancel)!=MessageBoxResult.OK)return;
-                // If Manage throws, the uninstaller is not started. After a successful launch,
-                // this process exits at once.
-                try{await Manage("beginReportedUninstall",null,uninstall);Process.Start(new ProcessStartInfo(uninstall,"--start"){UseShellExecute=true});Environment.Exit(0);}
+                // After a successful launch, this process exits at once.
+                try{Process.Start(new ProcessStartInfo(uninstall,"--uninstall"){UseShellExecute=true});Environment.Exit(0);}
                 catch(Exception x){Notice("无法打开卸载程序："+x.Message,true);}   
             });
         }
