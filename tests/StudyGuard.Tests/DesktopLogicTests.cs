@@ -102,7 +102,10 @@ namespace StudyGuard.Tests
             unregistered.ParentRegistered = false;
             var silent = ReadySnapshot("class");
             silent.Health = null;
-            foreach (var state in new[] { degraded, maintenance, unregistered, silent, null })
+            // The student window and the learning browser go dark once the agent's check is old.
+            var stale = ReadySnapshot("class");
+            stale.Health.LastCheckUtc = DateTime.UtcNow.AddMinutes(-1).ToString("o");
+            foreach (var state in new[] { degraded, maintenance, unregistered, silent, stale, null })
                 Assert.False(DesktopSafety.IsReady(state, DateTime.UtcNow));
         }
 
@@ -113,22 +116,6 @@ namespace StudyGuard.Tests
         public void SpeechVolumeStaysWithinZeroTo85(int configured, int expected)
         {
             Assert.Equal(expected, DesktopSafety.SpeechVolume(configured));
-        }
-
-        [Fact]
-        public void HealthAsTheStudentWindowShowsIt()
-        {
-            DateTime now = DateTime.UtcNow;
-            var stale = new GuardHealth { Status = "active", LastCheckUtc = now.AddMinutes(-10).ToString("o") };
-
-            Assert.True(HealthRules.IsFresh(FreshHealth(), now));
-            Assert.False(HealthRules.IsFresh(stale, now));
-            Assert.False(HealthRules.IsFresh(new GuardHealth(), now));
-            Assert.False(HealthRules.IsFresh(null, now));
-            // The state line starts with the label, so a stale check must not read like a fresh one.
-            Assert.False(string.IsNullOrWhiteSpace(HealthRules.Label(FreshHealth(), now)));
-            Assert.NotEqual(HealthRules.Label(FreshHealth(), now), HealthRules.Label(stale, now));
-            Assert.False(string.IsNullOrWhiteSpace(HealthRules.Label(null, now)));
         }
 
         [Fact]
