@@ -9,7 +9,7 @@ namespace StudyGuard
     /// </summary>
     public static class HealthRules
     {
-        public static readonly TimeSpan FreshFor = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan FreshFor = TimeSpan.FromSeconds(10);
 
         /// <summary>
         /// False for a missing report and for one without a readable LastCheckUtc, such as the

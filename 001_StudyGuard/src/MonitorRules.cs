@@ -12,7 +12,7 @@ namespace StudyGuard
     /// </summary>
     public static class MonitorRules
     {
-        public const string Video = "video", Games = "games", AI = "ai";
+        private const string Video = "video", Games = "games", AI = "ai";
 
         // A host matches a listed domain itself or any subdomain of it.
         private static readonly Dictionary<string, string[]> SiteCategories = new Dictionary<string, string[]>

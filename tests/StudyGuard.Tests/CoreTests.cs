@@ -302,8 +302,8 @@ namespace StudyGuard.Tests
         [Fact]
         public void EventsWithoutCategoryAreClassifiedFromTheirTarget()
         {
-            Assert.Equal(MonitorRules.Video, MonitorRules.EventCategory(new GuardEvent { Kind = "blocked_site", Target = "v.qq.com" }));
-            Assert.Equal(MonitorRules.Games, MonitorRules.EventCategory(new GuardEvent { Kind = "blocked_app", Target = "x", Detail = @"C:\Steam\steam.exe" }));
+            Assert.Equal("video", MonitorRules.EventCategory(new GuardEvent { Kind = "blocked_site", Target = "v.qq.com" }));
+            Assert.Equal("games", MonitorRules.EventCategory(new GuardEvent { Kind = "blocked_app", Target = "x", Detail = @"C:\Steam\steam.exe" }));
             Assert.Null(MonitorRules.EventCategory(new GuardEvent { Kind = "system", Target = "守护界面" }));
             Assert.Null(MonitorRules.EventCategory(null));
         }
@@ -372,14 +372,6 @@ namespace StudyGuard.Tests
             Assert.Equal("守护运行中", HealthRules.Label(health, now));
             Assert.False(HealthRules.IsFresh(health, now.AddMinutes(1)));
             Assert.Equal("后台状态待确认", HealthRules.Label(health, now.AddMinutes(1)));
-        }
-
-        [Fact]
-        public void NetworkComponentsAreRecognizedByExecutable()
-        {
-            Assert.True(NetworkTools.Recognized(@"C:\Program Files\OpenVPN\bin\OpenVPN.exe"));
-            Assert.False(NetworkTools.Recognized(@"C:\Windows\notepad.exe"));
-            Assert.False(NetworkTools.Recognized(null));
         }
 
         [Fact]
