@@ -28,8 +28,8 @@ namespace StudyGuard
 
         public static string ExistingInstallDirectory { get { return InstallationLocation.ResolveExistingDirectory(); } }
 
-        /// <summary>The existing install folder, else the chosen one, else the default one.</summary>
-        public static string InstallDir { get { return installDir ?? ExistingInstallDirectory ?? InstallationLocation.ResolveDirectory(); } }
+        /// <summary>The chosen folder, else the recorded one, else the default one.</summary>
+        public static string InstallDir { get { return installDir ?? InstallationLocation.ResolveDirectory(); } }
 
         public static string SourceDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
