@@ -50,7 +50,7 @@ namespace StudyGuard {
 
         private async Task CheckUpdatesAsync() {
             if (preview) { Notice("预览不连接更新服务。配置正式发布源后，可在程序中检查新版本。", false); return; }
-            await AsParent(UpdateAsync);
+            await AsParent(ShowUpdateWindowAsync);
         }
 
         private async void CheckForUpdatesInBackground() {

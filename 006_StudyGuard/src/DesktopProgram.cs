@@ -164,7 +164,7 @@ namespace StudyGuard
                         app.ShutdownMode = ShutdownMode.OnLastWindowClose;
                         return app.Run();
                     }
-                    ParentGateWindow gate = new ParentGateWindow(client);
+                    ParentGateWindow gate = new ParentGateWindow(client.Send);
                     // Cancelling or failing the gate ends the run with 0 and no parent window is
                     // shown.
                     if (gate.ShowDialog() != true) { return 0; }

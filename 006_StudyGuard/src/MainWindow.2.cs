@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
             {
                 if (homeDurationChoice.SelectedItem is ClassDurationChoice item)
                 {
-                    selectedMinutes = item.Minutes;
+                    selectedMinutes = item.Value;
                     endNote.Text = SelectedEndText();
                 }
             };

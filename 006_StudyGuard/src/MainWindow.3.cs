@@ -525,11 +525,11 @@ public sealed partial class MainWindow : Window {
                     ? "study"
                     : after.SelectedIndex == 2 ? "locked" : "idle";
                 config.AutoClassOnStartup = auto.IsChecked == true;
-                // Index 0 of the duration box means permanent. With auto-start on, it sets
-                // PermanentClassOnStartup, and ClassMinutes is stored as 0 whenever index 0 is
-                // selected. Any other index takes its minutes from ClassDurationChoice.Minutes.
-                config.PermanentClassOnStartup = auto.IsChecked == true && duration.SelectedIndex == 0;
-                config.ClassMinutes = duration.SelectedIndex == 0 ? 0 : ClassDurationChoice.Minutes(duration);
+                // The permanent choice of the duration box, with auto-start on, sets
+                // PermanentClassOnStartup and keeps the stored ClassMinutes. Any other choice
+                // stores its minutes from ClassDurationChoice.Minutes.
+                config.PermanentClassOnStartup = auto.IsChecked == true && ClassDurationChoice.Minutes(duration) == ClassDuration.Permanent;
+                if (ClassDurationChoice.Minutes(duration) != ClassDuration.Permanent) config.ClassMinutes = ClassDurationChoice.Minutes(duration);
             },
             Saved = () => {
                 savedAfter = after.SelectedIndex; savedDuration = ClassDurationChoice.Minutes(duration);

@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
   }
   if(!snapshot.ParentRegistered)
   {
-   var registration=new ParentGateWindow(client){Owner=this};
+   var registration=new ParentGateWindow(client.Send){Owner=this};
    if(registration.ShowDialog()!=true)return false;
    UseParentAuthorization(registration.Authorization);
    return true;
