@@ -13,6 +13,7 @@ using StudyGuard.Updates;
 namespace StudyGuard {
     public sealed partial class MainWindow : Window {
         private async Task OpenPresenceAsync() {
+            if (preview) { PreviewNotice(); return; }
             // The presence window opens only when the saved snapshot has the camera enabled;
             // otherwise an error notice is shown instead.
             if (!snapshot.Config.CameraEnabled) { Notice("请先开启并保存在座检测设置。", true); return; }

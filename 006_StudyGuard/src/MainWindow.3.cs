@@ -588,7 +588,6 @@ public sealed partial class MainWindow : Window {
         // the dialog is skipped and an error is shown.
         var checking = ActionButton("检查学习环境", async () => {
             try {
-                if (preview) { PreviewNotice(); return; }
                 if (!Accept(await SendAsync(new GuardRequest { Command = "status", Token = token }))) return;
                 DrawPage();
                 var dialog = new DiagnosticsWindow(snapshot) { Owner = this };

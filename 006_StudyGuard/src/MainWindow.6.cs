@@ -142,6 +142,8 @@ public sealed partial class MainWindow : Window
  }
  private async Task<GuardResponse> SendAsync(GuardRequest request)
  {
+  // Preview has no client and sends nothing; callers treat the null like a failed request.
+  if(preview){PreviewNotice();return null;}
   try
   {
    var response=await Task.Run(()=>client.Send(request));

@@ -144,6 +144,8 @@ public sealed partial class MainWindow : Window
             CheckForUpdatesInBackground();
         };
         if (!preview) pollTimer.Start();
+        // The first signed-in opening offers the learning setup until the config marks it done.
+        Loaded += async delegate { if (!preview) await FinishDeviceLearningSetup(false); };
         // Closing ends the parent session, like the web panel does; failures are ignored because
         // the window is already going away.
         Closed += delegate
@@ -288,7 +290,6 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async Task RefreshAsync(string message)
     {
-        if (preview) { PreviewNotice(); return; }
         if (!Accept(await SendAsync(new GuardRequest { Command = "status", Token = token }))) return;
         DrawPage();
         Notice(message, false);
