@@ -13,6 +13,7 @@ using StudyGuard.Updates;
 namespace StudyGuard {
     public sealed partial class MainWindow : Window {
         private async Task OpenPresenceAsync() {
+            if (preview) { PreviewNotice(); return; }
             // The presence window opens only when the saved snapshot has the camera enabled;
             // otherwise an error notice is shown instead.
             if (!snapshot.Config.CameraEnabled) { Notice("请先开启并保存在座检测设置。", true); return; }
@@ -50,7 +51,7 @@ namespace StudyGuard {
 
         private async Task CheckUpdatesAsync() {
             if (preview) { Notice("预览不连接更新服务。配置正式发布源后，可在程序中检查新版本。", false); return; }
-            await AsParent(UpdateAsync);
+            await AsParent(ShowUpdateWindowAsync);
         }
 
         private async void CheckForUpdatesInBackground() {
