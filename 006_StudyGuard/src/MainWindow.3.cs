@@ -2,8 +2,8 @@
  * Builds parts of the parent window in code: allowed-item rows with a menu of allowance actions,
  * the two-tab record page with date and kind filters, and the simple settings page, whose sections
  * each track their own changes and save separately. Every draw method builds new WPF elements from
- * the current snapshot field. Calls to Native.Request replace snapshot before Refresh or Load
- * redraws the page. Filter choices, expanded records and the settings draft are kept in fields so
+ * the current snapshot field. Accept replaces snapshot from each reply before DrawPage redraws
+ * the page. Filter choices, expanded records and the settings draft are kept in fields so
  * they survive the full-page redraws that DrawPage causes.
  */
 using System;
@@ -252,29 +252,6 @@ public sealed partial class MainWindow : Window {
     }
 
     /// <summary>
-    /// Fetches the first-run state and, unless force is set, returns silently when its eligible
-    /// flag is false. The dialog is modal; a null Request means it closed without a choice, and
-    /// nothing is saved. After a save, Load reloads everything. Any exception along the way is
-    /// reported as an unfinished first setup.
-    /// </summary>
-    private async System.Threading.Tasks.Task ShowLearningSetupAsync(bool force) {
-        try {
-            snapshot = await Native.Request("first_run_state", new Dictionary<string, object>(), null);
-            // Convert.ToBoolean accepts the flag whether it arrives as a boolean or as text such
-            // as "true".
-            if (!force && !Convert.ToBoolean(snapshot.FirstRunState["eligible"])) return;
-            var dialog = new FirstSetupWindow(snapshot) { Owner = this };
-            dialog.ShowDialog();
-            if (dialog.Request != null) {
-                SetBusy("正在保存学习设置…");
-                await Native.Request("save_learning_startup", dialog.Request, null);
-                Notify("学习设置已保存。时间到会自动开始。", "更改");
-                await Load();
-            }
-        } catch (Exception ex) { Notify("首次设置没有完成：" + ex.Message, "诊断"); }
-    }
-
-    /// <summary>
     /// Builds the simple settings page or reuses the previous one. When the cached draft has
     /// unsaved changes or saves still running, each edit's Refresh and each label refresher run,
     /// and the old root is attached again. Redraws therefore do not throw away the parent's
@@ -302,26 +279,7 @@ public sealed partial class MainWindow : Window {
                 ? "已完成短信注册 · 支持密码或短信登录"
                 : "完成短信注册并设置密码后使用",
             "修改密码",
-            async () => {
-                // The dialog can produce one of two results. A phone-based result is sent whole as
-                // change_parent_password. A current and new password pair is sent as
-                // change_password, and only this second path then reloads snapshot from dashboard.
-                // Cancelling the dialog returns without sending anything.
-                try {
-                    var state = await Native.Request("parent_account_state", new Dictionary<string, object>());
-                    var dialog = new PhoneAccountWindow(state) { Owner = this };
-                    if (dialog.ShowDialog() != true) return;
-                    if (dialog.PhoneResult != null) {
-                        await Native.Request("change_parent_password", dialog.PhoneResult);
-                        Notify("手机号密码已更新。", "家长");
-                    } else if (dialog.NewPassword != null && dialog.CurrentPassword != null) {
-                        await Native.Request("change_password",
-                            new Dictionary<string, object> { { "current", dialog.CurrentPassword }, { "replacement", dialog.NewPassword } });
-                        snapshot = await Native.Request("dashboard", new Dictionary<string, object>());
-                        Notify("家长密码已更新。", "家长");
-                    }
-                } catch (Exception ex) { Notify("家长密码未更改：" + ex.Message); }
-            });
+            ChangePasswordClicked);
         stack.Children.Add(account);
 
         var restriction = Card(22);
