@@ -4,9 +4,8 @@
  * edit follows the same path: CloneConfig makes a private copy of the current snapshot's config,
  * the dialog changes that copy, and SaveConfig sends it as "saveConfig". Accept then checks the
  * reply, tracks connectionOk, replaces the snapshot and may end the parent session. Parent-only
- * commands go through AsParent, which uses AuthenticateAsync to get a token and renews it after
- * five minutes without parent activity. Dialogs record success or an exception inside their click
- * handlers and report it only after ShowDialog returns.
+ * commands go through AsParent, which uses AuthenticateAsync to get a token and checks it with the
+ * service before each action; five minutes without parent activity end the session.
  */
 using System;
 using System.Collections.Generic;
