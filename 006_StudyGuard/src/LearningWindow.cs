@@ -231,5 +231,5 @@ public class LearningWindow : Window
         // The status line is always shown, but a report goes to the guard only for user-initiated
         // attempts in learning mode. It sends the host when the URL parses, otherwise the raw
         // text.
-        if(!userAction||state==null||!PolicyRules.IsLearningMode(state.Mode))return;try{string target=Uri.TryCreate(url,UriKind.Absolute,out var parsed)?parsed.Host:url;await Task.Run(()=>client.Send(new GuardRequest{Command="report",Event=new GuardEvent{Kind="blocked_site",Target=target,Detail="学习浏览器：用户打开未获允许的页面",Outcome="已拦截；事件短信通知尚未接通"}}));}catch{}}
+        if(!userAction||state==null||!PolicyRules.IsLearningMode(state.Mode))return;try{string target=Uri.TryCreate(url,UriKind.Absolute,out var parsed)?parsed.Host:url;await Task.Run(()=>client.Send(new GuardRequest{Command="report",Event=new GuardEvent{Kind="blocked_site",Target=target,Detail="学习浏览器：用户打开未获允许的页面",Outcome="已拦截"}}));}catch{}}
 }

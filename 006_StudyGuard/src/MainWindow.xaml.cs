@@ -146,19 +146,14 @@ public sealed partial class MainWindow : Window
         if (!preview) pollTimer.Start();
         // The first signed-in opening offers the learning setup until the config marks it done.
         Loaded += async delegate { if (!preview) await FinishDeviceLearningSetup(false); };
-        // Closing ends the parent session, like the web panel does; failures are ignored because
-        // the window is already going away.
+        // The session is not ended here: the web panel that opens this window as its fallback
+        // shares the token, and an unused token expires on its own.
         Closed += delegate
         {
             closingPanel = true;
             updateCancellation.Cancel();
             pollTimer.Stop();
             toastTimer.Stop();
-            if (!preview && !string.IsNullOrEmpty(token))
-            {
-                try { client.Send(new GuardRequest { Command = "logout", Token = token }); } catch { }
-                token = "";
-            }
         };
         UpdateHeader();
         DrawPage();
