@@ -205,7 +205,7 @@ namespace StudyGuard
                     // Never transmit the password/token/recovery code on a
                     // partial frame: an oversized request would make the agent
                     // drop it while this caller reports an ordinary failure.
-                    if (payload.Length > 1024 * 1024) return Failure("请求过大。");
+                    if (payload.Length > 262144) return Failure("请求过大。");
                     // Bound both the send and the receive. Without a finite
                     // wait, a valid agent that stalls the one-shot pipe would
                     // hang the parent-confirmation task indefinitely.

@@ -553,7 +553,7 @@ public sealed partial class MainWindow : Window {
             } catch (Exception error) { Notice("学习环境检查没有完成：" + error.Message, true); }
         }, false);
         body.Children.Add(checking);
-        body.Children.Add(Text("短信通知：账号注册和登录验证码可用。事件短信通知尚未接入；"
+        body.Children.Add(Text("短信通知：账号注册、登录验证码和开启后的事件提醒可用；"
             + "违规访问请在“使用记录”中查看。", 11, Muted, FontWeights.Normal, new Thickness(0, 18, 0, 0)));
         stack.Children.Add(SimpleSettingsExpander("更多功能", "在座提醒、AI 画面识别、学习环境检查",
             body, "MoreLearningSettings"));
