@@ -119,30 +119,40 @@ namespace StudyGuard
         {
             try
             {
-                // 1xx and 3xx replies, a missing body, and anything not application/json all count
-                // as UNAVAILABLE; parameters such as charset are ignored.
-                if (status < 200 || status >= 600 || (status >= 300 && status < 400) || stream == null || contentType == null || !string.Equals(contentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
-                    return new SmsAuthReply { Code = "UNAVAILABLE" };
-                using (var memory = new MemoryStream())
-                {
-                    byte[] chunk = new byte[2048];
-                    int read;
-                    while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
-                    {
-                        // The body is capped at 16 KiB: a 16384-byte body is accepted, one byte
-                        // more is refused before it is buffered.
-                        if (memory.Length + read > 16 * 1024) return new SmsAuthReply { Code = "UNAVAILABLE" };
-                        memory.Write(chunk, 0, read);
-                    }
-                    var parsed = JsonCodec.Deserialize<SmsAuthReply>(Encoding.UTF8.GetString(memory.ToArray()));
-                    if (parsed == null) return new SmsAuthReply { Code = "UNAVAILABLE" };
-                    // On a 4xx/5xx reply or ok=false, only the code is kept, so no other field
-                    // from a failed reply reaches the caller.
-                    if (status >= 400 || !parsed.Ok) return new SmsAuthReply { Code = SafeErrorCode(parsed.Code) };
-                    return parsed;
-                }
+                string body = ReadBody(status, contentType, stream);
+                if (body == null) return new SmsAuthReply { Code = "UNAVAILABLE" };
+                var parsed = JsonCodec.Deserialize<SmsAuthReply>(body);
+                if (parsed == null) return new SmsAuthReply { Code = "UNAVAILABLE" };
+                // On a 4xx/5xx reply or ok=false, only the code is kept, so no other field
+                // from a failed reply reaches the caller.
+                if (status >= 400 || !parsed.Ok) return new SmsAuthReply { Code = SafeErrorCode(parsed.Code) };
+                return parsed;
             }
             catch { return new SmsAuthReply { Code = "SMS_UNKNOWN" }; }
+        }
+        /// <summary>
+        /// The portal reply's JSON text, or null when the reply is unusable; VisionHttpTransport
+        /// reads its replies the same way.
+        /// </summary>
+        internal static string ReadBody(int status, string contentType, Stream stream)
+        {
+            // 1xx and 3xx replies, a missing body, and anything not application/json all count
+            // as UNAVAILABLE; parameters such as charset are ignored.
+            if (status < 200 || status >= 600 || (status >= 300 && status < 400) || stream == null || contentType == null || !string.Equals(contentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
+                return null;
+            using (var memory = new MemoryStream())
+            {
+                byte[] chunk = new byte[2048];
+                int read;
+                while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
+                {
+                    // The body is capped at 16 KiB: a 16384-byte body is accepted, one byte
+                    // more is refused before it is buffered.
+                    if (memory.Length + read > 16 * 1024) return null;
+                    memory.Write(chunk, 0, read);
+                }
+                return Encoding.UTF8.GetString(memory.ToArray());
+            }
         }
         /// <summary>
         /// Codes outside this list are collapsed to SMS_UNKNOWN, so callers only ever see a fixed

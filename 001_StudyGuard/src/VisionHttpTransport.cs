@@ -58,22 +58,11 @@ namespace StudyGuard
         {
             try
             {
-                if (status < 200 || status >= 600 || (status >= 300 && status < 400) || stream == null || contentType == null || !string.Equals(contentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
-                    return new VisionReply { Code = "UNAVAILABLE" };
-                using (var memory = new MemoryStream())
-                {
-                    byte[] chunk = new byte[2048];
-                    int read;
-                    while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
-                    {
-                        if (memory.Length + read > 16 * 1024) return new VisionReply { Code = "UNAVAILABLE" };
-                        memory.Write(chunk, 0, read);
-                    }
-                    var parsed = JsonCodec.Deserialize<VisionReply>(Encoding.UTF8.GetString(memory.ToArray()));
-                    if (parsed == null) return new VisionReply { Code = "UNAVAILABLE" };
-                    if (status >= 400 || !parsed.Ok) return new VisionReply { Code = SafeErrorCode(parsed.Code) };
-                    return parsed;
-                }
+                string body = SmsHttpTransport.ReadBody(status, contentType, stream);
+                var parsed = body == null ? null : JsonCodec.Deserialize<VisionReply>(body);
+                if (parsed == null) return new VisionReply { Code = "UNAVAILABLE" };
+                if (status >= 400 || !parsed.Ok) return new VisionReply { Code = SafeErrorCode(parsed.Code) };
+                return parsed;
             }
             catch { return new VisionReply { Code = "UNAVAILABLE" }; }
         }
