@@ -179,12 +179,7 @@ namespace StudyGuard
             Session session;
             if (Initialized) return Fail("家长密码已设置，请直接登录。");
             if (string.IsNullOrEmpty(request.Token) || !sessions.TryGetValue(request.Token, out session) || now - session.LastUtc > SessionIdle || !Bound) return Fail(SessionExpired);
-            string problem = PasswordRule(request.NewPassword);
-            if (problem != null) return Fail(problem);
-            SetPassword(request.NewPassword);
-            Save();
-            sessions.Clear();
-            return SignedIn(now);
+            return ReplacePassword(request.NewPassword, now);
         }
 
         private void CancelRegistration()

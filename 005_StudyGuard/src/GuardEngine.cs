@@ -272,11 +272,19 @@ namespace StudyGuard
         {
             if (!Initialized) return Fail("尚未设置家长密码。");
             if (!PasswordMatches(request.Password)) return Fail("当前家长密码不正确。");
-            string problem = PasswordRule(request.NewPassword);
+            return ReplacePassword(request.NewPassword, now);
+        }
+
+        /// <summary>
+        /// Stores a new password that passes the rule; every other parent sign-in ends with the old
+        /// one, and a fresh token comes back.
+        /// </summary>
+        private GuardResponse ReplacePassword(string password, DateTime now)
+        {
+            string problem = PasswordRule(password);
             if (problem != null) return Fail(problem);
-            SetPassword(request.NewPassword);
+            SetPassword(password);
             Save();
-            // Every other parent sign-in ends with the old password.
             sessions.Clear();
             return SignedIn(now);
         }
