@@ -74,41 +74,53 @@ namespace StudyGuard
                 && action != "login/request" && action != "login/verify"
                 && action != "registration/status" && action != "alert")
                 return new SmsAuthReply { Code = "UNAVAILABLE" };
+            return Post("https://guard-portal.example/studyguard-auth/v1/app/" + action, body, 9000, System.Threading.CancellationToken.None, ReadReply, new SmsAuthReply { Code = "SMS_UNKNOWN" });
+        }
+        /// <summary>
+        /// Posts one JSON body to the portal and reads the reply with read; any failure gives
+        /// failure. VisionHttpTransport posts through here too.
+        /// </summary>
+        internal static TReply Post<TBody, TReply>(string url, TBody body, int timeout, System.Threading.CancellationToken cancellation, Func<int, string, Stream, TReply> read, TReply failure)
+        {
             byte[] json = null;
             try
             {
                 // OR-ing keeps whatever protocols the process already enables and adds TLS 1.2 to
                 // them.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var request = (HttpWebRequest)WebRequest.Create("https://guard-portal.example/studyguard-auth/v1/app/" + action);
+                var request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.ContentType = "application/json";
                 request.Accept = "application/json";
-                request.Timeout = 9000;
-                request.ReadWriteTimeout = 9000;
+                request.Timeout = timeout;
+                request.ReadWriteTimeout = timeout;
                 // A redirect is not followed, so the JSON body is never re-posted to another host;
                 // a 3xx reply is then rejected in ReadReply.
                 request.AllowAutoRedirect = false;
                 request.Headers["X-StudyGuard-Version"] = typeof(SmsHttpTransport).Assembly.GetName().Version.ToString(4);
                 json = Encoding.UTF8.GetBytes(JsonCodec.Serialize(body));
                 request.ContentLength = json.Length;
-                using (var stream = request.GetRequestStream()) stream.Write(json, 0, json.Length);
-                HttpWebResponse response;
-                // HttpWebRequest throws on 4xx and 5xx, so the response is recovered from the
-                // exception to read the service's error code.
-                try { response = (HttpWebResponse)request.GetResponse(); }
-                catch (WebException error)
+                // Cancelling aborts the request, which ends a blocked read or write with an error.
+                using (cancellation.Register(request.Abort))
                 {
-                    response = error.Response as HttpWebResponse;
-                    // Without a response there was no HTTP exchange at all (DNS, TLS or timeout),
-                    // so only the generic code can be given.
-                    if (response == null) return new SmsAuthReply { Code = "SMS_UNKNOWN" };
+                    using (var stream = request.GetRequestStream()) stream.Write(json, 0, json.Length);
+                    HttpWebResponse response;
+                    // HttpWebRequest throws on 4xx and 5xx, so the response is recovered from the
+                    // exception to read the service's error code.
+                    try { response = (HttpWebResponse)request.GetResponse(); }
+                    catch (WebException error)
+                    {
+                        response = error.Response as HttpWebResponse;
+                        // Without a response there was no HTTP exchange at all (DNS, TLS or timeout),
+                        // so only the generic code can be given.
+                        if (response == null) return failure;
+                    }
+                    using (response)
+                    using (var stream = response.GetResponseStream())
+                        return read((int)response.StatusCode, response.ContentType, stream);
                 }
-                using (response)
-                using (var stream = response.GetResponseStream())
-                    return ReadReply((int)response.StatusCode, response.ContentType, stream);
             }
-            catch { return new SmsAuthReply { Code = "SMS_UNKNOWN" }; }
+            catch { return failure; }
             finally { if (json != null) Array.Clear(json, 0, json.Length); }
         }
         /// <summary>

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Text;
 using System.Threading;
 
 namespace StudyGuard
@@ -15,39 +13,8 @@ namespace StudyGuard
     {
         public VisionReply Call(VisionCall call, CancellationToken cancellation)
         {
-            byte[] json = null;
-            try
-            {
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var request = (HttpWebRequest)WebRequest.Create("https://guard-portal.example/studyguard-auth/v1/app/vision/analyze");
-                request.Method = "POST";
-                request.ContentType = "application/json";
-                request.Accept = "application/json";
-                // An image takes longer to upload and classify than an SMS step.
-                request.Timeout = 30000;
-                request.ReadWriteTimeout = 30000;
-                request.AllowAutoRedirect = false;
-                request.Headers["X-StudyGuard-Version"] = typeof(VisionHttpTransport).Assembly.GetName().Version.ToString(4);
-                // Cancelling aborts the request, which ends a blocked read or write with an error.
-                using (cancellation.Register(request.Abort))
-                {
-                    json = Encoding.UTF8.GetBytes(JsonCodec.Serialize(call));
-                    request.ContentLength = json.Length;
-                    using (var stream = request.GetRequestStream()) stream.Write(json, 0, json.Length);
-                    HttpWebResponse response;
-                    try { response = (HttpWebResponse)request.GetResponse(); }
-                    catch (WebException error)
-                    {
-                        response = error.Response as HttpWebResponse;
-                        if (response == null) return new VisionReply { Code = "UNAVAILABLE" };
-                    }
-                    using (response)
-                    using (var stream = response.GetResponseStream())
-                        return ReadReply((int)response.StatusCode, response.ContentType, stream);
-                }
-            }
-            catch { return new VisionReply { Code = "UNAVAILABLE" }; }
-            finally { if (json != null) Array.Clear(json, 0, json.Length); }
+            // An image takes longer to upload and classify than an SMS step.
+            return SmsHttpTransport.Post("https://guard-portal.example/studyguard-auth/v1/app/vision/analyze", call, 30000, cancellation, ReadReply, new VisionReply { Code = "UNAVAILABLE" });
         }
 
         /// <summary>
