@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 
 namespace StudyGuard
@@ -42,12 +43,29 @@ namespace StudyGuard
         }
 
         /// <summary>
-        /// The per-machine folder where updates are staged, backed up and restored:
-        /// %ProgramData%\ZenveraStudyGuard\Updates, kept apart from the install folder.
+        /// The per-machine folder where updates are staged, backed up and restored, kept apart from
+        /// the install folder and on its volume, as whole folders are moved between the two:
+        /// %ProgramData%\ZenveraStudyGuard\Updates when both are on one volume, else the install
+        /// folder's name with ".Updates" beside it.
         /// </summary>
         public static string WorkRootFor(string installDirectory, string commonAppData)
         {
-            return Path.Combine(commonAppData, DefaultFolderName, "Updates");
+            string install = Normalize(installDirectory);
+            if (string.Equals(Volume(install), Volume(commonAppData), StringComparison.OrdinalIgnoreCase)) return Path.Combine(commonAppData, DefaultFolderName, "Updates");
+            return install + ".Updates";
+        }
+
+        /// <summary>The root of the mounted volume that holds path (the longest one that contains it).</summary>
+        private static string Volume(string path)
+        {
+            string full = Path.GetFullPath(path);
+            try
+            {
+                return DriveInfo.GetDrives().Select(d => d.RootDirectory.FullName)
+                    .Where(root => full.StartsWith(root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || SameDirectory(full, root))
+                    .OrderByDescending(root => root.Length).FirstOrDefault() ?? Path.GetPathRoot(full);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return Path.GetPathRoot(full); }
         }
 
         private static string Recorded()

@@ -384,6 +384,9 @@ namespace StudyGuard.Tests
             var work = InstallationLocation.WorkRootFor(root, Path.GetTempPath());
             Assert.False(work.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             Assert.False(InstallationLocation.SameDirectory(work, root));
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "ZenveraStudyGuard", "Updates"), work);
+            // /dev/shm is a volume of its own here, like an install on D:\ beside %ProgramData% on C:\.
+            Assert.Equal("/dev/shm/StudyGuardRoot.Updates", InstallationLocation.WorkRootFor("/dev/shm/StudyGuardRoot", Path.GetTempPath()));
         }
     }
 }
