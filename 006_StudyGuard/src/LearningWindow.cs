@@ -142,7 +142,7 @@ public class LearningWindow : Window
             // Only successful recording with fresh state produces usage. The tracker returns a
             // record when a completed site is ready to report.
             if(closed||state==null||!state.UsageRecording||!Fresh())return;
-            var record=usageSites.Completed(core.Source,e.IsSuccess,true,DateTime.UtcNow);
+            var record=usageSites.Completed(core.Source,e.IsSuccess,"builtin",DateTime.UtcNow);
             if(record!=null)await FlushUsage();
         };
         core.Settings.AreDevToolsEnabled=false;core.Settings.AreDefaultContextMenusEnabled=false;core.Settings.AreBrowserAcceleratorKeysEnabled=false;core.Settings.IsStatusBarEnabled=false;core.Settings.IsBuiltInErrorPageEnabled=true;

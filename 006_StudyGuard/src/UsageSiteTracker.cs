@@ -1,12 +1,14 @@
 /*
- * Turns the learning browser's completed page loads into usage records for the guard. A successful
- * load of another site than the one before becomes one "site_opened" record, which waits until
- * Flush hands it to the guard, once. Completed and Reset run on the UI thread and Flush on the
- * thread pool, so all three take the same lock.
+ * Turns the learning browser's completed page loads, and the watcher's looks at other browsers and
+ * programs, into usage records for the guard. A successful load of another site than the one before
+ * becomes one "site_opened" record, a program run one "app_opened" record; each waits until Flush
+ * hands it to the guard, once. Flush runs on another thread than the calls that add or reset
+ * records, so all take the same lock.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 
 namespace StudyGuard
 {
@@ -19,12 +21,17 @@ namespace StudyGuard
         /// once however many pages it opens.
         /// </summary>
         private string current;
+        /// <summary>
+        /// The program runs already recorded, so each run adds one record.
+        /// </summary>
+        private readonly HashSet<string> runs = new HashSet<string>();
 
         /// <summary>
         /// Returns the new record when this load opened another site, else null (a failed load,
-        /// about:blank or the same site).
+        /// about:blank or the same site). The source is the browser: "builtin", "chrome", "edge" or
+        /// "other".
         /// </summary>
-        public UsageRecord Completed(string url, bool success, bool builtIn, DateTime utcNow)
+        public UsageRecord Completed(string url, bool success, string source, DateTime utcNow)
         {
             string host = success ? UsageStore.SiteHost(url) : null;
             lock (gate)
@@ -32,9 +39,23 @@ namespace StudyGuard
                 if (host == null || host == current) return null;
                 current = host;
                 string at = utcNow.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
-                var record = new UsageRecord { Kind = "site_opened", Target = host, Identifier = host, FirstAtUtc = at, LastAtUtc = at, Count = 1, Source = builtIn ? "builtin" : "other" };
+                var record = new UsageRecord { Kind = "site_opened", Target = host, Identifier = host, FirstAtUtc = at, LastAtUtc = at, Count = 1, Source = source };
                 pending.Add(record);
                 return record;
+            }
+        }
+
+        /// <summary>
+        /// Queues the "app_opened" record of one program run (id: process id and start time) under
+        /// the program's friendly name; the same run again adds nothing.
+        /// </summary>
+        public void AppOpened(string id, string path, DateTime utcNow)
+        {
+            lock (gate)
+            {
+                if (!runs.Add(id)) return;
+                string at = utcNow.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
+                pending.Add(new UsageRecord { Id = id, Kind = "app_opened", Target = ApplicationCatalog.FriendlyName(new InstalledApplication { Name = Path.GetFileNameWithoutExtension(path), ExePath = path }), Identifier = path, FirstAtUtc = at, LastAtUtc = at, Count = 1 });
             }
         }
 
@@ -67,7 +88,7 @@ namespace StudyGuard
         /// </summary>
         public void Reset()
         {
-            lock (gate) { pending.Clear(); current = null; }
+            lock (gate) { pending.Clear(); runs.Clear(); current = null; }
         }
     }
 }

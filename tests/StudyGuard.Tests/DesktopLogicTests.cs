@@ -124,12 +124,12 @@ namespace StudyGuard.Tests
             var tracker = new UsageSiteTracker();
             DateTime now = DateTime.UtcNow;
 
-            Assert.NotNull(tracker.Completed("https://www.luogu.com.cn/problem/P1001", true, true, now));
+            Assert.NotNull(tracker.Completed("https://www.luogu.com.cn/problem/P1001", true, "builtin", now));
             // Another page of the same site, a failed load and the blank page add nothing.
-            Assert.Null(tracker.Completed("https://luogu.com.cn/record/list", true, true, now));
-            Assert.Null(tracker.Completed("https://gespoj.com/", false, true, now));
-            Assert.Null(tracker.Completed("about:blank", true, true, now));
-            Assert.NotNull(tracker.Completed("https://gespoj.com/", true, true, now));
+            Assert.Null(tracker.Completed("https://luogu.com.cn/record/list", true, "builtin", now));
+            Assert.Null(tracker.Completed("https://gespoj.com/", false, "builtin", now));
+            Assert.Null(tracker.Completed("about:blank", true, "builtin", now));
+            Assert.NotNull(tracker.Completed("https://gespoj.com/", true, "builtin", now));
 
             string folder = Path.Combine(Path.GetTempPath(), "sg-usage-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -154,8 +154,8 @@ namespace StudyGuard.Tests
         {
             var tracker = new UsageSiteTracker();
             DateTime now = DateTime.UtcNow;
-            tracker.Completed("https://gespoj.com/", true, true, now);
-            tracker.Completed("https://luogu.com.cn/", true, true, now);
+            tracker.Completed("https://gespoj.com/", true, "builtin", now);
+            tracker.Completed("https://luogu.com.cn/", true, "builtin", now);
             var sent = new List<string>();
 
             tracker.Flush(record => false, now);
@@ -164,16 +164,16 @@ namespace StudyGuard.Tests
             Assert.Equal(new[] { "gespoj.com", "luogu.com.cn" }, sent);
 
             // A record the guard would refuse as older than a day is dropped unsent.
-            tracker.Completed("https://gespoj.com/", true, true, now.AddHours(-25));
+            tracker.Completed("https://gespoj.com/", true, "builtin", now.AddHours(-25));
             tracker.Flush(record => { sent.Add(record.Identifier); return true; }, now);
             Assert.Equal(2, sent.Count);
 
             // After a reset the same site counts as a new visit, and what waited is gone.
-            tracker.Completed("https://luogu.com.cn/", true, true, now);
+            tracker.Completed("https://luogu.com.cn/", true, "builtin", now);
             tracker.Reset();
             tracker.Flush(record => { sent.Add(record.Identifier); return true; }, now);
             Assert.Equal(2, sent.Count);
-            Assert.NotNull(tracker.Completed("https://luogu.com.cn/", true, true, now));
+            Assert.NotNull(tracker.Completed("https://luogu.com.cn/", true, "builtin", now));
         }
 
         [Fact]
