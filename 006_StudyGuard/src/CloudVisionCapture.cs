@@ -24,13 +24,17 @@ namespace StudyGuard
         private static readonly string[] SensitiveWords = { "login", "logon", "signin", "sign-in", "sign_in", "signup", "register", "password", "passwd", "oauth", "captcha", "payment", "checkout", "billing", "wallet", "/pay", "chat", "message", "inbox", "登录", "注册", "密码", "支付", "付款", "聊天", "私信" };
 
         /// <summary>
-        /// Meeting and chat programs and other browsers than the learning browser (exe names,
-        /// lower case, without .exe).
+        /// Browsers other than the learning browser (exe names, lower case, without .exe).
         /// </summary>
-        private static readonly string[] ExcludedNames = {
-            "wemeetapp", "wemeet", "voovmeeting", "zoom", "teams", "ms-teams",
-            "wechat", "weixin", "wxwork", "qq", "tim", "dingtalk", "feishu", "lark", "telegram", "discord", "skype", "whatsapp", "slack",
+        public static readonly string[] BrowserNames = {
             "chrome", "msedge", "firefox", "iexplore", "opera", "brave", "vivaldi", "360se", "360chrome", "360chromex", "qqbrowser", "sogouexplorer", "liebao", "2345explorer", "maxthon", "quark" };
+
+        /// <summary>
+        /// Meeting and chat programs and the browsers above (exe names, lower case, without .exe).
+        /// </summary>
+        private static readonly string[] ExcludedNames = new[] {
+            "wemeetapp", "wemeet", "voovmeeting", "zoom", "teams", "ms-teams",
+            "wechat", "weixin", "wxwork", "qq", "tim", "dingtalk", "feishu", "lark", "telegram", "discord", "skype", "whatsapp", "slack" }.Concat(BrowserNames).ToArray();
 
         [DllImport("user32.dll")]
         public static extern IntPtr GetForegroundWindow();

@@ -177,6 +177,45 @@ namespace StudyGuard.Tests
         }
 
         [Fact]
+        public void TheWatcherRecordsClosesAndChecksTheForegroundByTheRules()
+        {
+            DateTime now = DateTime.UtcNow;
+            var state = ReadySnapshot("study");
+            state.UsageRecording = true;
+            state.Config.Sites.Add(new SiteRule { Name = "GESP", Host = "gespoj.com" });
+            string chrome = @"C:\Program Files\Google\Chrome\Application\chrome.exe", edge = @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe";
+            Assert.Equal(new[] { "chrome", "edge", "other", null }, new[] { chrome, edge, @"C:\Firefox\FIREFOX.EXE", @"C:\Dev-Cpp\devcpp.exe" }.Select(DesktopSafety.Browser));
+            var allowed = new ExternalBrowserSample { Browser = "chrome", Url = "https://gespoj.com/problem/1" };
+            var refused = new ExternalBrowserSample { Browser = "edge", Url = "https://www.bilibili.com/" };
+
+            // Recorded, with the browser as the source; with the switch off a refused page is only recorded.
+            Assert.True(DesktopSafety.Look(state, chrome, allowed, now).RecordSite);
+            Assert.Equal("chrome", new UsageSiteTracker().Completed(allowed.Url, true, allowed.Browser, now).Source);
+            var look = DesktopSafety.Look(state, edge, refused, now);
+            Assert.True(look.RecordSite && !look.Close);
+            // The switch on in a learning mode closes the refused page instead, but not an allowed one or in idle.
+            state.Config.ExternalBrowserControl = true;
+            look = DesktopSafety.Look(state, edge, refused, now);
+            Assert.True(look.Close && !look.RecordSite);
+            Assert.False(DesktopSafety.Look(state, chrome, allowed, now).Close);
+            state.Mode = "idle";
+            Assert.False(DesktopSafety.Look(state, edge, refused, now).Close);
+            state.UsageRecording = false;
+            Assert.False(DesktopSafety.Look(state, chrome, allowed, now).RecordSite);
+
+            // The AI check goes only to the chosen app's window, and only while a check is due.
+            var chosen = new AppRule { Name = "Dev-C++", Path = @"C:\Dev-Cpp\devcpp.exe" };
+            var other = new AppRule { Name = "Notepad++", Path = @"C:\npp\notepad++.exe" };
+            state.Config.Apps.AddRange(new[] { chosen, other });
+            state.Config.CloudVisionEnabled = true;
+            state.Config.CloudVisionAppIds.Add(chosen.Id);
+            Assert.Null(DesktopSafety.Look(state, chosen.Path, null, now).VisionAppId);
+            state.Mode = "class";
+            Assert.Equal(chosen.Id, DesktopSafety.Look(state, @"c:\dev-cpp\DEVCPP.exe", null, now).VisionAppId);
+            Assert.Null(DesktopSafety.Look(state, other.Path, null, now).VisionAppId);
+        }
+
+        [Fact]
         public void VisionIsReadyOnlyWhenTheGuardWouldTakeACapture()
         {
             DateTime now = DateTime.UtcNow;
