@@ -440,8 +440,14 @@ public sealed partial class MainWindow : Window
         Border apps = Card(24);
         apps.Name = "AllowedAppsSection";
         StackPanel appStack = new();
-        appStack.Children.Add(AllowedSectionHeader("允许的软件", snapshot.Config.Apps.Count,
-            "＋ 添加软件", async () => await OnAddAppAsync()));
+        Grid appHeader = (Grid)AllowedSectionHeader("允许的软件", snapshot.Config.Apps.Count,
+            "＋ 添加软件", async () => await OnAddAppAsync());
+        Button installed = ActionButton("从已安装软件选择", async () => await AddInstalledApp());
+        installed.Margin = new Thickness(10, 0, 0, 0);
+        appHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(installed, 2);
+        appHeader.Children.Add(installed);
+        appStack.Children.Add(appHeader);
         foreach (var entry in snapshot.Config.Apps)
         {
             bool exception = MonitorRules.BlocksApp(entry.Path, snapshot.Config);
