@@ -66,6 +66,12 @@ namespace StudyGuard
     /// </summary>
     public sealed class SmsHttpTransport : ISmsAuthTransport
     {
+        /// <summary>
+        /// The portal base address: STUDYGUARD_PORTAL when it is set (such as the stand-in in
+        /// stubs/Portal), else the service's own.
+        /// </summary>
+        internal static readonly string Portal = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("STUDYGUARD_PORTAL")) ? "https://guard-portal.example/studyguard-auth/v1/app/" : Environment.GetEnvironmentVariable("STUDYGUARD_PORTAL");
+
         public SmsAuthReply Call(string action, SmsAuthRequest body)
         {
             // Only these fixed actions are appended to the request path; any other action gets
@@ -74,7 +80,7 @@ namespace StudyGuard
                 && action != "login/request" && action != "login/verify"
                 && action != "registration/status" && action != "alert")
                 return new SmsAuthReply { Code = "UNAVAILABLE" };
-            return Post("https://guard-portal.example/studyguard-auth/v1/app/" + action, body, 9000, System.Threading.CancellationToken.None, ReadReply, new SmsAuthReply { Code = "SMS_UNKNOWN" });
+            return Post(Portal + action, body, 9000, System.Threading.CancellationToken.None, ReadReply, new SmsAuthReply { Code = "SMS_UNKNOWN" });
         }
         /// <summary>
         /// Posts one JSON body to the portal and reads the reply with read; any failure gives

@@ -14,7 +14,7 @@ namespace StudyGuard
         public VisionReply Call(VisionCall call, CancellationToken cancellation)
         {
             // An image takes longer to upload and classify than an SMS step.
-            return SmsHttpTransport.Post("https://guard-portal.example/studyguard-auth/v1/app/vision/analyze", call, 30000, cancellation, ReadReply, new VisionReply { Code = "UNAVAILABLE" });
+            return SmsHttpTransport.Post(SmsHttpTransport.Portal + "vision/analyze", call, 30000, cancellation, ReadReply, new VisionReply { Code = "UNAVAILABLE" });
         }
 
         /// <summary>
