@@ -124,6 +124,7 @@ namespace StudyGuard
 
         async Task OpenSimpleRepair()
         {
+            if(preview){Notice("预览不启动修复或卸载程序。",false);return;}
             // The repair tool is expected beside the running program.
             string path=System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"StudyGuard.Setup.exe");
             if(!File.Exists(path))

@@ -415,11 +415,7 @@ public sealed partial class MainWindow : Window
         actions.Children.Add(ActionButton("检查更新", async () => await CheckUpdatesAsync(), false));
         actions.Children.Add(ActionButton("课前检查", ShowClassroomRecords, false));
         actions.Children.Add(ActionButton("选择学习工具", async () => await FinishDeviceLearningSetup(true), false));
-        actions.Children.Add(ActionButton("修复安装", () =>
-        {
-            if (preview) { Notice("预览不启动修复或卸载程序。", false); return; }
-            StartSimpleRepair();
-        }, false));
+        actions.Children.Add(ActionButton("修复安装", StartSimpleRepair, false));
         actions.Children.Add(ActionButton("卸载", async () => await OpenSimpleUninstall(), false));
         body.Children.Add(actions);
         body.Children.Add(Text("修复和卸载由安装程序完成，需要家长密码和 Windows 授权。", 11, Muted, FontWeights.Normal, new Thickness(0, 12, 0, 0)));

@@ -984,7 +984,7 @@ namespace StudyGuard
             {
                 if (!registration)
                 {
-                    smsLoginPhone.Text = accountPhone.Text.Trim();
+                    (initialized ? phone : smsLoginPhone).Text = accountPhone.Text.Trim();
                     SelectTab(initialized ? 2 : 1);
                     SetInfo("请先验证家长手机号，再设置此电脑的登录密码。", false);
                 }
