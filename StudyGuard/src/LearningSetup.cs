@@ -47,7 +47,7 @@ namespace StudyGuard
         public static GuardConfig Apply(GuardConfig latest, LearningSetupSelection selection)
         {
             if (latest == null || selection == null) throw new ArgumentException("请重新读取学习设置。");
-            if (selection.Minutes != -1 && (selection.Minutes < 1 || selection.Minutes > 720))
+            if (selection.Minutes != ClassDuration.Permanent && (selection.Minutes < 1 || selection.Minutes > 720))
                 throw new ArgumentException("请选择有效的学习时长。");
             // A JSON round trip makes a deep copy, so latest stays untouched even if a later step
             // throws.
@@ -74,7 +74,7 @@ namespace StudyGuard
             // Both the bare and the www host are added, because AddSite matches whole hosts, not
             // subdomains.
             if (selection.Luogu) { AddSite(config, "洛谷", "luogu.com.cn"); AddSite(config, "洛谷（www）", "www.luogu.com.cn"); }
-            config.LastStudyPermanent = selection.Minutes == -1;
+            config.LastStudyPermanent = selection.Minutes == ClassDuration.Permanent;
             // When the study time is permanent, LastStudyMinutes keeps its previous value.
             if (!config.LastStudyPermanent) config.LastStudyMinutes = selection.Minutes;
             config.LearningSetupComplete = true;

@@ -77,7 +77,7 @@ namespace StudyGuard
             // The initial length is -1 when the last session was permanent, otherwise the last
             // minutes if positive, otherwise ClassMinutes; for example, LastStudyMinutes 0 with
             // ClassMinutes 45 gives 45.
-            duration = ClassDurationChoice.Create(original.LastStudyPermanent ? -1 : (original.LastStudyMinutes > 0 ? original.LastStudyMinutes : original.ClassMinutes), 190);
+            duration = ClassDurationChoice.Create(original.LastStudyPermanent ? ClassDuration.Permanent : (original.LastStudyMinutes > 0 ? original.LastStudyMinutes : original.ClassMinutes), 190);
 
             Title = "准备学习工具"; Width = 740; Height = 690; MinWidth = 650; MinHeight = 550;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
