@@ -19,7 +19,7 @@ namespace StudyGuard
         {
             UpdateSource source = UpdateSecurity.ReadSource(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates.json"));
             if (!UpdateSecurity.IsConfigured(source)) return null;
-            byte[] bytes = await UpdateSecurity.DownloadBytesAsync(source.ManifestUrl, 65536L, cancellation, null, null).ConfigureAwait(false);
+            byte[] bytes = await UpdateSecurity.DownloadBytesAsync(source.ManifestUrl, UpdateSecurity.MaximumEnvelopeBytes, cancellation, null, null).ConfigureAwait(false);
             // Invalid UTF-8 throws here instead of being replaced, so the text that is verified
             // matches the downloaded bytes.
             string text = new System.Text.UTF8Encoding(false, true).GetString(bytes);

@@ -139,9 +139,9 @@ namespace StudyGuard
             SetBusy(true); release = null; stage = null; status.Text = "正在检查签名发布清单…"; progress.IsIndeterminate = true;
             try
             {
-                // The manifest is limited to 64 * 1024 = 65536 bytes; with no progress and no file
+                // The manifest is limited to MaximumEnvelopeBytes; with no progress and no file
                 // path the bytes are returned in memory.
-                var bytes = await UpdateSecurity.DownloadBytesAsync(source.ManifestUrl, 64 * 1024, cancellation.Token, null, null);
+                var bytes = await UpdateSecurity.DownloadBytesAsync(source.ManifestUrl, UpdateSecurity.MaximumEnvelopeBytes, cancellation.Token, null, null);
                 // The throwing UTF-8 decoder rejects invalid bytes instead of substituting them,
                 // so a malformed manifest lands in the general catch.
                 var text = new UTF8Encoding(false, true).GetString(bytes);
