@@ -24,7 +24,6 @@ namespace StudyGuard
 {
     public class DesktopProgram
     {
-        private static DispatcherUnhandledExceptionEventHandler ss;
         /// <summary>
         /// These user32 calls are used only by ActivateRunningWindow, to restore and focus another
         /// instance's window.
