@@ -289,9 +289,8 @@ namespace StudyGuard
                     // maintenance nor locked, reports fresh non-degraded health, and lists an
                     // enabled unexpired rule with the same path and hash, both compared
                     // case-insensitively.
-                    bool guardRuleStillValid = snapshot.Initialized && snapshot.ParentRegistered && !snapshot.Maintenance && snapshot.Mode != "locked" && HealthRules.IsFresh(snapshot.Health, DateTime.UtcNow) && snapshot.Health.Status != "degraded"
+                    bool ruleStillValid = snapshot.Initialized && snapshot.ParentRegistered && !snapshot.Maintenance && snapshot.Mode != "locked" && HealthRules.IsFresh(snapshot.Health, DateTime.UtcNow) && snapshot.Health.Status != "degraded"
                         && snapshot.Config.Apps.Any(a => a.Enabled && PolicyRules.IsNotExpired(a.ExpiresUtc) && string.Equals(a.Path, rule.Path, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Sha256, rule.Sha256, StringComparison.OrdinalIgnoreCase));
-                    bool ruleStillValid = guardRuleStillValid;
                     // In learning mode the monitor block list can still refuse an app the allow
                     // list approves.
                     if (PolicyRules.IsLearningMode(snapshot.Mode) && MonitorRules.BlocksApp(rule.Path, snapshot.Config)) { ruleStillValid = false; }
