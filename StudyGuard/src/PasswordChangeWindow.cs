@@ -78,7 +78,7 @@ namespace StudyGuard
             };
             var cancel = new System.Windows.Controls.Button { Content = "取消", Padding = new Thickness(20, 9, 20, 9), Margin = new Thickness(0, 0, 10, 0), MinWidth = 88 };
             // DialogResult is set before Close so that a ShowDialog caller sees false for Cancel.
-            cancel.Click += (param0, param1) => { DialogResult = false; Close(); };
+            cancel.Click += (_, _) => { DialogResult = false; Close(); };
 
             save.Content = "保存";
             save.Padding = new Thickness(22, 9, 22, 9);
@@ -88,7 +88,7 @@ namespace StudyGuard
             save.BorderThickness = new Thickness(0);
             // Submit handles its own exceptions, so awaiting it in this async void handler does
             // not leak errors to the dispatcher.
-            save.Click += async (param0, param1) => await Submit();
+            save.Click += async (_, _) => await Submit();
 
             row.Children.Add(cancel);
             row.Children.Add(save);
@@ -97,7 +97,7 @@ namespace StudyGuard
             Content = root;
             // Focus is requested on Loaded because the box cannot take focus before the window is
             // shown.
-            Loaded += (param0, param1) => current.Focus();
+            Loaded += (_, _) => current.Focus();
         }
 
         private static System.Windows.Controls.TextBlock Heading(string text)
