@@ -113,7 +113,7 @@ namespace StudyGuard
 
         private static System.Windows.Controls.TextBlock Hint(string text)
         {
-            var block = new System.Windows.Controls.TextBlock
+            return new System.Windows.Controls.TextBlock
             {
                 Text = text,
                 TextWrapping = TextWrapping.Wrap,
@@ -121,7 +121,6 @@ namespace StudyGuard
                 Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(138, 122, 109)),
                 Margin = new Thickness(0, 0, 0, 16),
             };
-            return block;
         }
 
         private static System.Windows.Controls.TextBlock Label(string text)
