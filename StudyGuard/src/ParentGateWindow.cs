@@ -236,7 +236,6 @@ namespace StudyGuard
             subtitle.HorizontalAlignment = HorizontalAlignment.Center;
             stack.Children.Add(subtitle);
 
-            var login = tabsPanel;
             string[] names = { "账号密码登录", "验证码登录", "注册账号" };
             for (int i = 0; i < tabs.Length; i++)
             {
@@ -249,9 +248,9 @@ namespace StudyGuard
                 tabs[i].Padding = new Thickness(5, 10, 5, 10);
                 tabs[i].Margin = new Thickness(i == 0 ? 0 : 3, 0, 0, 0);
                 tabs[i].Click += (s, a) => SelectTab(tab);
-                login.Children.Add(tabs[i]);
+                tabsPanel.Children.Add(tabs[i]);
             }
-            stack.Children.Add(login);
+            stack.Children.Add(tabsPanel);
 
             AddField(passwordPane, "账号（家长手机号）", accountPhone);
             AddField(passwordPane, "密码", password);
