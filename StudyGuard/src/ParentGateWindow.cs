@@ -538,17 +538,17 @@ namespace StudyGuard
                 Padding = new Thickness(7, 7, 7, 7),
                 Cursor = Cursors.Hand
             };
-            var style = new FrameworkElementFactory(typeof(Border));
-            style.SetValue(Border.CornerRadiusProperty, new CornerRadius(9));
-            style.SetValue(Border.BackgroundProperty,
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(9));
+            border.SetValue(Border.BackgroundProperty,
                 new TemplateBindingExtension(Button.BackgroundProperty));
-            style.SetValue(Border.PaddingProperty,
+            border.SetValue(Border.PaddingProperty,
                 new TemplateBindingExtension(Button.PaddingProperty));
             var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
             presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            style.AppendChild(presenter);
-            var template = new ControlTemplate(typeof(Button)) { VisualTree = style };
+            border.AppendChild(presenter);
+            var template = new ControlTemplate(typeof(Button)) { VisualTree = border };
             var disabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
             disabled.Setters.Add(new Setter(UIElement.OpacityProperty, 0.45));
             template.Triggers.Add(disabled);
