@@ -10,7 +10,7 @@ namespace StudyGuard{public sealed class ParentHotkey:IDisposable{readonly HwndS
 /// <summary>
 /// Only WM_HOTKEY messages carrying id 7101 are marked handled; every other message passes through.
 /// </summary>
-[DllImport("user32.dll",SetLastError=true)]static extern bool RegisterHotKey(IntPtr window,int id,uint modifiers,uint key);[DllImport("user32.dll")]static extern bool UnregisterHotKey(IntPtr window,int id);const int Message=0x0312;IntPtr Hook(IntPtr hwnd,int message,IntPtr wParam,IntPtr lParam,ref bool handled){if(message==Message&&wParam.ToInt32()==7101){handled=true;activate();}return IntPtr.Zero;}
+[DllImport("user32.dll",SetLastError=true)]static extern bool RegisterHotKey(IntPtr window,int id,uint modifiers,uint key);[DllImport("user32.dll")]static extern bool UnregisterHotKey(IntPtr window,int id);const int HotkeyMessage=0x0312;IntPtr Hook(IntPtr hwnd,int message,IntPtr wParam,IntPtr lParam,ref bool handled){if(message==HotkeyMessage&&wParam.ToInt32()==7101){handled=true;activate();}return IntPtr.Zero;}
 /// <summary>
 /// Unregisters only if registration succeeded.
 /// </summary>
