@@ -981,15 +981,15 @@ namespace StudyGuard
                 reply.Error = "需要家长验证后才能修改密码。";
                 return;
             }
-            var gate = new PasswordChangeWindow(client.Send) { Owner = this };
-            bool? result = gate.ShowDialog();
+            var dialog = new PasswordChangeWindow(client.Send) { Owner = this };
+            bool? result = dialog.ShowDialog();
             if (result != true)
             {
                 reply.Ok = false;
                 reply.Error = null;
                 return;
             }
-            token = gate.Token ?? "";
+            token = dialog.Token ?? "";
             await Refresh(false);
             reply.Notice = "家长密码已修改，其它设备上的家长会话已退出。";
         }
