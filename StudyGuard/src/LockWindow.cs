@@ -52,13 +52,13 @@ namespace StudyGuard
                 button.IsEnabled = false;
                 try
                 {
-                    string p = password.Password;
+                    string secret = password.Password;
                     // The password is copied to a local and the box is cleared before the call, so
                     // the field is empty whether or not login succeeds.
                     password.Clear();
                     // Task.Run keeps the blocking Send off the UI thread. The await resumes on the
                     // UI thread, so the error.Text updates below run on the dispatcher.
-                    GuardResponse login = await System.Threading.Tasks.Task.Run(() => client.Send(new GuardRequest { Command = "login", Password = p }));
+                    GuardResponse login = await System.Threading.Tasks.Task.Run(() => client.Send(new GuardRequest { Command = "login", Password = secret }));
                     if (!login.Ok)
                     {
                         error.Text = login.Error;
