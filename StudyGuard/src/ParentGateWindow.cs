@@ -620,21 +620,21 @@ namespace StudyGuard
                     SetInfo("暂时无法读取家长手机状态，请关闭后重试。", true);
                     return;
                 }
-                var info = JsonCodec.Deserialize<SmsAccountInfo>(binding.Value);
-                if (info == null)
+                var account = JsonCodec.Deserialize<SmsAccountInfo>(binding.Value);
+                if (account == null)
                 {
                     SetInfo("暂时无法读取家长手机状态，请关闭后重试。", true);
                     return;
                 }
-                bound = info.Bound;
-                smsPhone.Text = info.Bound ? "家长手机  " + info.MaskedPhone : "这台电脑尚未绑定家长手机";
+                bound = account.Bound;
+                smsPhone.Text = account.Bound ? "家长手机  " + account.MaskedPhone : "这台电脑尚未绑定家长手机";
                 ready = true;
                 // Starting tab: bound and initialized gives password login (0); bound but no
                 // password gives SMS login (1) to finish setup; unbound with a password gives
                 // registration (2) to bind a phone; neither gives password login, whose submit
                 // redirects to SMS.
-                SelectTab(info.Bound ? (initialized ? 0 : 1) : (initialized ? 2 : 0));
-                if (info.Bound && initialized) accountPhone.Focus();
+                SelectTab(account.Bound ? (initialized ? 0 : 1) : (initialized ? 2 : 0));
+                if (account.Bound && initialized) accountPhone.Focus();
                 else if (initialized) phone.Focus();
                 else accountPhone.Focus();
                 UpdateControls();
@@ -885,19 +885,19 @@ namespace StudyGuard
         {
             var binding = await Send(new GuardRequest { Command = "smsInfo" });
             if (closed) return;
-            var info = binding != null && binding.Ok && !string.IsNullOrEmpty(binding.Value)
+            var account = binding != null && binding.Ok && !string.IsNullOrEmpty(binding.Value)
                 ? JsonCodec.Deserialize<SmsAccountInfo>(binding.Value) : null;
-            if (info == null || !info.Bound)
+            if (account == null || !account.Bound)
             {
                 SetInfo("注册状态暂时无法确认，请关闭后重新打开。", true);
                 return;
             }
             bound = true;
-            initialized = !info.PasswordRequired;
+            initialized = !account.PasswordRequired;
             settingPassword = false;
             registrationToken = null;
             smsLoginUsesRegistration = false;
-            smsPhone.Text = "家长手机  " + info.MaskedPhone;
+            smsPhone.Text = "家长手机  " + account.MaskedPhone;
             // SelectTab refuses to run while busy, and this method runs inside a busy request. The
             // flag is lifted only around the switch and then restored, so the caller's finally
             // block still controls it.
