@@ -78,7 +78,7 @@ namespace StudyGuard
             };
             var cancel = new System.Windows.Controls.Button { Content = "取消", Padding = new Thickness(20, 9, 20, 9), Margin = new Thickness(0, 0, 10, 0), MinWidth = 88 };
             // DialogResult is set before Close so that a ShowDialog caller sees false for Cancel.
-            cancel.Click += (param0, param1) => { DialogResult = false; Close(); };
+            cancel.Click += (_, _) => { DialogResult = false; Close(); };
 
             save.Content = "保存";
             save.Padding = new Thickness(22, 9, 22, 9);
@@ -88,7 +88,7 @@ namespace StudyGuard
             save.BorderThickness = new Thickness(0);
             // Submit handles its own exceptions, so awaiting it in this async void handler does
             // not leak errors to the dispatcher.
-            save.Click += async (param0, param1) => await Submit();
+            save.Click += async (_, _) => await Submit();
 
             row.Children.Add(cancel);
             row.Children.Add(save);
@@ -97,7 +97,7 @@ namespace StudyGuard
             Content = root;
             // Focus is requested on Loaded because the box cannot take focus before the window is
             // shown.
-            Loaded += (param0, param1) => current.Focus();
+            Loaded += (_, _) => current.Focus();
         }
 
         private static System.Windows.Controls.TextBlock Heading(string text)
@@ -113,7 +113,7 @@ namespace StudyGuard
 
         private static System.Windows.Controls.TextBlock Hint(string text)
         {
-            var block = new System.Windows.Controls.TextBlock
+            return new System.Windows.Controls.TextBlock
             {
                 Text = text,
                 TextWrapping = TextWrapping.Wrap,
@@ -121,7 +121,6 @@ namespace StudyGuard
                 Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(138, 122, 109)),
                 Margin = new Thickness(0, 0, 0, 16),
             };
-            return block;
         }
 
         private static System.Windows.Controls.TextBlock Label(string text)
