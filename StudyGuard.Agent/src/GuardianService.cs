@@ -158,8 +158,8 @@ public class ProcessGuard {
    // pass, can be approved through the ancestor walk.
    if(PolicyRules.IsLearningMode(state.Mode)) foreach(var candidate in processes) try{
     if(candidate.SessionId==0||(!service&&candidate.SessionId!=sessionId)) continue;
-    string imgage=NativeProcess.GetPath(candidate.Id);
-    foreach(var rule in state.Config.Apps) if(rule.Enabled&&PolicyRules.IsNotExpired(rule.ExpiresUtc)&&rule.Kind=="compiler"&&string.Equals(imgage,rule.Path,StringComparison.OrdinalIgnoreCase)&&VerifyHash(candidate.Id,imgage,rule.Sha256)) compilerFamily[candidate.Id]=NativeProcess.GetCreated(candidate.Id);
+    string image=NativeProcess.GetPath(candidate.Id);
+    foreach(var rule in state.Config.Apps) if(rule.Enabled&&PolicyRules.IsNotExpired(rule.ExpiresUtc)&&rule.Kind=="compiler"&&string.Equals(image,rule.Path,StringComparison.OrdinalIgnoreCase)&&VerifyHash(candidate.Id,image,rule.Sha256)) compilerFamily[candidate.Id]=NativeProcess.GetCreated(candidate.Id);
    }catch{}
    foreach(var process in processes) {
     try {
