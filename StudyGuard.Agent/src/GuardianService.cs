@@ -209,7 +209,7 @@ public class ProcessGuard {
   // ancestor's stored creation time still matches, so a reused pid with a different start time
   // does not inherit approval. On a match the child is recorded too, so its own descendants are
   // approved directly.
-  for(int pid=process.Id,depth=0;depth<16&&pid>4;depth++){long logical;if(compilerFamily.TryGetValue(pid,out logical)&&logical==NativeProcess.GetCreated(pid)){compilerFamily[process.Id]=NativeProcess.GetCreated(process.Id);return true;}int parent=NativeProcess.GetParent(pid);
+  for(int pid=process.Id,depth=0;depth<16&&pid>4;depth++){long created;if(compilerFamily.TryGetValue(pid,out created)&&created==NativeProcess.GetCreated(pid)){compilerFamily[process.Id]=NativeProcess.GetCreated(process.Id);return true;}int parent=NativeProcess.GetParent(pid);
    // A process reported as its own parent would loop forever, so the walk stops there.
    if(parent==pid)break;pid=parent;}
   foreach(var rule in config.Apps) {
