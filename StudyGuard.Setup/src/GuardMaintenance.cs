@@ -19,7 +19,7 @@ namespace StudyGuard
         private static readonly string[] ProcessNames = { "StudyGuard.Watch", "StudyGuard", "StudyGuard.Agent" };
 
         /// <summary>
-        /// Signs in as 006's UpdateWindow does: login gives a token, and checkParent with it returns
+        /// Signs in as the desktop program's UpdateWindow does: login gives a token, and checkParent with it returns
         /// the snapshot the caller checks.
         /// </summary>
         public static GuardSnapshot SignIn(string password)
