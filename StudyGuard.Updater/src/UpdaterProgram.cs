@@ -7,7 +7,7 @@ using StudyGuard.Updates;
 namespace StudyGuard
 {
     /// <summary>
-    /// StudyGuard.Updater.exe --stage &lt;folder&gt;, as 006's UpdateWindow starts it: the staged
+    /// StudyGuard.Updater.exe --stage &lt;folder&gt;, as the desktop program's UpdateWindow starts it: the staged
     /// release.envelope.json and release.zip are copied into a new folder under
     /// UpdateSecurity.WorkRoot, checked again against the installed updates.json key, and applied
     /// after the parent password: back up, stop the guard, move the old install aside, put the
