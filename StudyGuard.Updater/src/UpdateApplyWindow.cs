@@ -25,13 +25,13 @@ namespace StudyGuard
             Title="安装更新 · 学习守护"; Width=560;Height=410;WindowStartupLocation=WindowStartupLocation.CenterScreen;
             FontFamily=new System.Windows.Media.FontFamily("Microsoft YaHei UI");
             Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(245,248,254));
-            var s=new StackPanel{Margin=new Thickness(28)};
-            s.Children.Add(new TextBlock{Text="安全应用更新",FontSize=25,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,18)});
-            status.Text="正在独立校验更新包…";status.TextWrapping=TextWrapping.Wrap;status.Margin=new Thickness(0,0,0,20);s.Children.Add(status);
-            s.Children.Add(new TextBlock{Text="家长密码",Margin=new Thickness(0,0,0,8)});
-            password.Height=35;password.MaxLength=128;password.Padding=new Thickness(8,4,8,4);s.Children.Add(password);
-            apply.Content="验证密码并更新";apply.Padding=new Thickness(20,10,20,10);apply.Margin=new Thickness(0,16,0,0);apply.IsEnabled=false;s.Children.Add(apply);
-            Content=s;
+            var panel=new StackPanel{Margin=new Thickness(28)};
+            panel.Children.Add(new TextBlock{Text="安全应用更新",FontSize=25,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,18)});
+            status.Text="正在独立校验更新包…";status.TextWrapping=TextWrapping.Wrap;status.Margin=new Thickness(0,0,0,20);panel.Children.Add(status);
+            panel.Children.Add(new TextBlock{Text="家长密码",Margin=new Thickness(0,0,0,8)});
+            password.Height=35;password.MaxLength=128;password.Padding=new Thickness(8,4,8,4);panel.Children.Add(password);
+            apply.Content="验证密码并更新";apply.Padding=new Thickness(20,10,20,10);apply.Margin=new Thickness(0,16,0,0);apply.IsEnabled=false;panel.Children.Add(apply);
+            Content=panel;
             // Payload preparation runs off the UI thread; apply stays disabled unless it succeeds,
             // so a rejected package leaves release null and the click handler does nothing.
             Loaded+=async delegate{try{release=await Task.Run(()=>UpdaterProgram.PreparePayload(work));status.Text="签名、包哈希和应用版本校验通过。验证家长密码后，将备份当前版本、暂时关闭 APP 并完成更新。";apply.IsEnabled=true;}catch(Exception ex){status.Text="更新被拒绝："+ex.Message;}};
