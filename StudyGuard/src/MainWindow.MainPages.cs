@@ -320,11 +320,11 @@ public sealed partial class MainWindow : Window
         if (!unavailable && !snapshot.Maintenance)
         {
             // The handler is chosen from the locked and learning values captured by this draw.
-            // Locked runs OnClassAfter, resting runs OnClassAsync, and learning runs
+            // Locked runs OnUnlockAsync, resting runs OnClassAsync, and learning runs
             // OnClassEndAsync. The page must be redrawn after a mode change so the label and
             // handler agree.
             var primary = ActionButton(locked ? "解锁电脑" : learning ? "结束学习" : "开始学习",
-                async () => await (locked ? OnClassAfter() : !learning ? OnClassAsync() : OnClassEndAsync()), true);
+                async () => await (locked ? OnUnlockAsync() : !learning ? OnClassAsync() : OnClassEndAsync()), true);
             primary.Name = "PrimaryLearningAction";
             primary.FontSize = 17;
             primary.MinWidth = 210;
@@ -456,7 +456,7 @@ public sealed partial class MainWindow : Window
             appStack.Children.Add(AllowedRow("软件", entry.Name,
                 (entry.Kind == "meeting" ? "会议工具" : entry.Kind == "compiler" ? "编程工具" : "学习应用") + ExpiryLabel(entry.ExpiresUtc),
                 entry.Enabled && PolicyRules.IsNotExpired(entry.ExpiresUtc), exception,
-                () => OnToggleApp(entry), () => _ = OnRemoveAppAsync(entry),
+                () => OnEditApp(entry), () => _ = OnRemoveAppAsync(entry),
                 days => OnExtendApp(entry, days), null, entry.Path));
         }
         // The placeholder appears only when the list is truly empty, not when every entry is
@@ -477,7 +477,7 @@ public sealed partial class MainWindow : Window
             bool exception = MonitorRules.BlocksSite("https://" + site.Host, snapshot.Config);
             siteStack.Children.Add(AllowedRow("网站", site.Name, site.Host + ExpiryLabel(site.ExpiresUtc),
                 site.Enabled && PolicyRules.IsNotExpired(site.ExpiresUtc), exception,
-                () => OnToggleSite(site), () => _ = OnRemoveSiteAsync(site),
+                () => OnEditSite(site), () => _ = OnRemoveSiteAsync(site),
                 days => OnExtendSite(site, days), () => _ = OnEditWebsiteAsync(site), site.Host));
         }
         if (snapshot.Config.Sites.Count == 0)

@@ -316,12 +316,12 @@ public sealed partial class MainWindow : Window
     // ---------- 页面按钮 ----------
     private Task OnClassAsync() => ParentAction("startClass", selectedMinutes, "学习已开始。");
     private Task OnClassEndAsync() => ParentAction("endClass", 0, "学习已结束。");
-    private Task OnClassAfter() => ParentAction("unlock", 0, "电脑已解锁。");
+    private Task OnUnlockAsync() => ParentAction("unlock", 0, "电脑已解锁。");
     private Task OnParentLockAsync() => ParentAction("lock", 0, "电脑已锁定。");
     private Task OnAddAppAsync() => AddApp(null, false, null);
     private Task OnAddSiteAsync() => EditSite(null, false);
-    private void OnToggleApp(AppRule app) => _ = AddApp(app, false, null);
-    private void OnToggleSite(SiteRule site) => _ = EditSite(site, false);
+    private void OnEditApp(AppRule app) => _ = AddApp(app, false, null);
+    private void OnEditSite(SiteRule site) => _ = EditSite(site, false);
     private Task OnRemoveAppAsync(AppRule app) => RemoveApp(app);
     private Task OnRemoveSiteAsync(SiteRule site) => RemoveSite(site);
     private void OnExtendApp(AppRule app, int minutes) => _ = QuickAccess(app.Id, false, minutes);
