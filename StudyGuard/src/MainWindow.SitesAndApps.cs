@@ -118,11 +118,11 @@ namespace StudyGuard
             });
         }
 
-        private async void AddApp_Click(object sender, RoutedEventArgs e) { await AddApp(null, false, null); }
+        private async void AddApp_Click(object sender, RoutedEventArgs e) { await EditApp(null, false, null); }
         private async void AddInstalledApp_Click(object sender, RoutedEventArgs e) { await AddInstalledApp(); }
         private async Task AddInstalledApp()
         {
-            // The picked application is captured inside the AsParent callback. AddApp runs only
+            // The picked application is captured inside the AsParent callback. EditApp runs only
             // after that call returns, so the editor starts its own AsParent call instead of
             // nesting inside this one.
             InstalledApplication selected = null;
@@ -134,8 +134,8 @@ namespace StudyGuard
                 // synchronous.
                 await Task.FromResult(0);
             });
-            if (selected != null) await AddApp(null, false, selected);
+            if (selected != null) await EditApp(null, false, selected);
         }
-        private async void AddTemporaryApp_Click(object sender, RoutedEventArgs e) { await AddApp(null, true, null); }
+        private async void AddTemporaryApp_Click(object sender, RoutedEventArgs e) { await EditApp(null, true, null); }
     }
 }

@@ -318,9 +318,9 @@ public sealed partial class MainWindow : Window
     private Task OnClassEndAsync() => ParentAction("endClass", 0, "学习已结束。");
     private Task OnUnlockAsync() => ParentAction("unlock", 0, "电脑已解锁。");
     private Task OnParentLockAsync() => ParentAction("lock", 0, "电脑已锁定。");
-    private Task OnAddAppAsync() => AddApp(null, false, null);
+    private Task OnAddAppAsync() => EditApp(null, false, null);
     private Task OnAddSiteAsync() => EditSite(null, false);
-    private void OnEditApp(AppRule app) => _ = AddApp(app, false, null);
+    private void OnEditApp(AppRule app) => _ = EditApp(app, false, null);
     private void OnEditSite(SiteRule site) => _ = EditSite(site, false);
     private Task OnRemoveAppAsync(AppRule app) => RemoveApp(app);
     private Task OnRemoveSiteAsync(SiteRule site) => RemoveSite(site);
@@ -523,7 +523,7 @@ public sealed partial class MainWindow : Window
     }
 
     // ---------- 添加学习应用 ----------
-    private async Task AddApp(AppRule? existing, bool temporary, InstalledApplication? suggested)
+    private async Task EditApp(AppRule? existing, bool temporary, InstalledApplication? suggested)
     {
         await AsParent(async () =>
         {
