@@ -457,7 +457,7 @@ public sealed partial class MainWindow : Window
                 (entry.Kind == "meeting" ? "会议工具" : entry.Kind == "compiler" ? "编程工具" : "学习应用") + ExpiryLabel(entry.ExpiresUtc),
                 entry.Enabled && PolicyRules.IsNotExpired(entry.ExpiresUtc), exception,
                 () => OnEditApp(entry), () => _ = OnRemoveAppAsync(entry),
-                days => OnExtendApp(entry, days), null, entry.Path));
+                minutes => OnExtendApp(entry, minutes), null, entry.Path));
         }
         // The placeholder appears only when the list is truly empty, not when every entry is
         // disabled.
@@ -478,7 +478,7 @@ public sealed partial class MainWindow : Window
             siteStack.Children.Add(AllowedRow("网站", site.Name, site.Host + ExpiryLabel(site.ExpiresUtc),
                 site.Enabled && PolicyRules.IsNotExpired(site.ExpiresUtc), exception,
                 () => OnEditSite(site), () => _ = OnRemoveSiteAsync(site),
-                days => OnExtendSite(site, days), () => _ = OnEditWebsiteAsync(site), site.Host));
+                minutes => OnExtendSite(site, minutes), () => _ = OnEditWebsiteAsync(site), site.Host));
         }
         if (snapshot.Config.Sites.Count == 0)
             siteStack.Children.Add(Empty("还没有允许的网站", "添加做题网站，例如 gespoj.com 或 luogu.com.cn。"));
@@ -514,10 +514,10 @@ public sealed partial class MainWindow : Window
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.Children.Add(Text(title + "  ·  " + count + " 个", 19, Ink,
             FontWeights.SemiBold, new Thickness(0, 8, 10, 0)));
-        Button add2 = ActionButton(button, add, true);
-        add2.Margin = new Thickness(0);
-        Grid.SetColumn(add2, 1);
-        grid.Children.Add(add2);
+        Button addButton = ActionButton(button, add, true);
+        addButton.Margin = new Thickness(0);
+        Grid.SetColumn(addButton, 1);
+        grid.Children.Add(addButton);
         return grid;
     }
 }

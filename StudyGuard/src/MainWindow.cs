@@ -45,10 +45,10 @@ public sealed partial class MainWindow : Window {
 		Border border=new Border{BorderBrush=Brush(Line),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(11),Padding=new Thickness(11,13,8,13)};
 		var rowPanel=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal};
 		Border badge=new Border{Width=34,Height=36,CornerRadius=new CornerRadius(10),Background=Brush(bg),Margin=new Thickness(0,0,10,0)}; var glyph=Text(mark,17,fg,FontWeights.Bold,new Thickness(0)); glyph.HorizontalAlignment=HorizontalAlignment.Center; glyph.VerticalAlignment=VerticalAlignment.Center; badge.Child=glyph;
-		var col2=new StackPanel{VerticalAlignment=VerticalAlignment.Center,Width=145}; col2.Children.Add(Text(title,12,Ink,FontWeights.SemiBold,new Thickness(0,0,0,4))); col2.Children.Add(Text(note,9,Muted,FontWeights.Normal,new Thickness(0)));
+		var textStack=new StackPanel{VerticalAlignment=VerticalAlignment.Center,Width=145}; textStack.Children.Add(Text(title,12,Ink,FontWeights.SemiBold,new Thickness(0,0,0,4))); textStack.Children.Add(Text(note,9,Muted,FontWeights.Normal,new Thickness(0)));
 		// The click is wrapped in a delegate, so the supplied action runs with no sender or event
 		// arguments.
-		rowPanel.Children.Add(badge); rowPanel.Children.Add(col2); border.Child=rowPanel; btn.Content=border; btn.Click+=delegate{action();}; Grid.SetRow(btn,row); Grid.SetColumn(btn,col); grid.Children.Add(btn);
+		rowPanel.Children.Add(badge); rowPanel.Children.Add(textStack); border.Child=rowPanel; btn.Content=border; btn.Click+=delegate{action();}; Grid.SetRow(btn,row); Grid.SetColumn(btn,col); grid.Children.Add(btn);
 	}
 
 	// Shared editors and operational views follow.

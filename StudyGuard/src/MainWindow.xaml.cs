@@ -537,8 +537,8 @@ public sealed partial class MainWindow : Window
             form.EndAdvanced();
             form.AddButton("浏览这台电脑…", () =>
             {
-                var d = new OpenFileDialog { Filter = "程序 (*.exe)|*.exe|所有文件|*.*", CheckFileExists = false };
-                if (d.ShowDialog(this) == true) path.Text = d.FileName;
+                var dialog = new OpenFileDialog { Filter = "程序 (*.exe)|*.exe|所有文件|*.*", CheckFileExists = false };
+                if (dialog.ShowDialog(this) == true) path.Text = dialog.FileName;
             });
             // The list order sets the mapping used here and when saving: 0 is meeting, 1 is
             // compiler and 2 is everything else. An existing Kind of "custom", or any unknown
