@@ -36,14 +36,14 @@ namespace StudyGuard
             // changed is dropped below.
             string requestToken=token; usageLoading=true;
             try{
-                var r=await SendAsync(new GuardRequest{Command="usageQuery",Token=requestToken,Value=recordDate.HasValue?recordDate.Value.ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture):"",Minutes=usageKind,Offset=usageOffset,Limit=UsagePageSize});
+                var response=await SendAsync(new GuardRequest{Command="usageQuery",Token=requestToken,Value=recordDate.HasValue?recordDate.Value.ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture):"",Minutes=usageKind,Offset=usageOffset,Limit=UsagePageSize});
                 if(requestToken!=token || key!=CurrentUsageKey())return;
                 usageLoadedKey=key; nextUsageRefresh=DateTime.UtcNow.AddSeconds(15);
                 // If an offset lies past the end, it is moved to the last page's start. With a
                 // page size of 20, Total 45 and offset 60, it becomes (44/20)*20 = 40. Clearing
                 // usageLoadedKey keeps the next refresh from being skipped.
-                if(r!=null && r.Ok && r.Usage!=null){usageData=r.Usage;usageError=r.Usage.Error;if(string.IsNullOrEmpty(usageError) && usageData.Total>0 && usageOffset>=usageData.Total){usageOffset=((usageData.Total-1)/UsagePageSize)*UsagePageSize;usageLoadedKey=null;} if(string.IsNullOrEmpty(usageError) && usageData.Total==0 && usageOffset!=0){usageOffset=0;usageLoadedKey=null;}}
-                else{usageData=new UsagePage{Records=new List<UsageRecord>()};usageError=r==null?"后台连接暂时不可用，请稍后点击刷新。":r.Error??"后台未返回使用记录，请稍后点击刷新。";if(r!=null && !r.Ok)Accept(r);}
+                if(response!=null && response.Ok && response.Usage!=null){usageData=response.Usage;usageError=response.Usage.Error;if(string.IsNullOrEmpty(usageError) && usageData.Total>0 && usageOffset>=usageData.Total){usageOffset=((usageData.Total-1)/UsagePageSize)*UsagePageSize;usageLoadedKey=null;} if(string.IsNullOrEmpty(usageError) && usageData.Total==0 && usageOffset!=0){usageOffset=0;usageLoadedKey=null;}}
+                else{usageData=new UsagePage{Records=new List<UsageRecord>()};usageError=response==null?"后台连接暂时不可用，请稍后点击刷新。":response.Error??"后台未返回使用记录，请稍后点击刷新。";if(response!=null && !response.Ok)Accept(response);}
             } finally{usageLoading=false;if(page=="使用记录" && !showSafetyRecords && !InteractingWithPage())DrawPage();}
         }
 
@@ -55,10 +55,10 @@ namespace StudyGuard
             try{
                 await AsParent(async()=>
                 {
-                    GuardConfig c=CloneConfig(); edit.Apply(c);
+                    GuardConfig config=CloneConfig(); edit.Apply(config);
                     // The edit is marked saved only when stateRevision moved past the baseline
                     // during SaveConfig. Otherwise the draft and feedback stay as they were.
-                    int baseline=stateRevision; await SaveConfig(c,message);
+                    int baseline=stateRevision; await SaveConfig(config,message);
                     if(stateRevision>baseline){edit.Saved();edit.Refresh();edit.Feedback.Text="已保存";}
                 });
             }finally{edit.Body.IsEnabled=true;draft.ActiveSaves--;}
@@ -133,7 +133,7 @@ namespace StudyGuard
                 return;
             }
             try{Process.Start(new ProcessStartInfo(path,"--repair"){UseShellExecute=true});}
-            catch(Exception x){Notice("无法打开修复工具："+x.Message,true);}
+            catch(Exception ex){Notice("无法打开修复工具："+ex.Message,true);}
             // Awaits an already completed task, so the method finishes without yielding.
             await Task.FromResult(0);
         }
@@ -150,7 +150,7 @@ namespace StudyGuard
                 if(System.Windows.MessageBox.Show("确定卸载 StudyGuard？需要输入启动密码，卸载程序会自行通过 Windows 授权弹窗。","StudyGuard 卸载",MessageBoxButton.OKCancel,MessageBoxImage.Warning,MessageBoxResult.Cancel)!=MessageBoxResult.OK)return;
                 // After a successful launch, this process exits at once.
                 try{Process.Start(new ProcessStartInfo(uninstall,"--uninstall"){UseShellExecute=true});Environment.Exit(0);}
-                catch(Exception x){Notice("无法打开卸载程序："+x.Message,true);}   
+                catch(Exception ex){Notice("无法打开卸载程序："+ex.Message,true);}   
             });
         }
 
