@@ -394,7 +394,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private string SelectedEndText()
     {
-        if (selectedMinutes == -1) return "永久：由家长手动结束，重启后仍保持限制。";
+        if (selectedMinutes == ClassDuration.Permanent) return "永久：由家长手动结束，重启后仍保持限制。";
         return "本次学习 " + ClassDuration.Label(selectedMinutes) +
             " · 到时" + SimpleAfterClass(snapshot.Config.AfterClassMode);
     }

@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
     }
    }
    // A minutes value of -1 is sent as 0 minutes, and only startClass also marks it Permanent.
-   var resp=await SendAsync(new GuardRequest{Command=command,Token=token,Minutes=minutes==-1?0:minutes,Permanent=command=="startClass"&&minutes==-1});
+   var resp=await SendAsync(new GuardRequest{Command=command,Token=token,Minutes=minutes==ClassDuration.Permanent?0:minutes,Permanent=command=="startClass"&&minutes==ClassDuration.Permanent});
    if(Accept(resp))
    {
     // Bumping the revision makes any status poll already in flight drop its reply instead of

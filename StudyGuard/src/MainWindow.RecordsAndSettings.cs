@@ -455,7 +455,7 @@ public sealed partial class MainWindow : Window {
         startup.Children.Add(Text("后台服务重新启动时也会生效，请先核对允许使用的软件。", 11, Muted, FontWeights.Normal, new Thickness(0, 0, 0, 10)));
         // When startup study is set to permanent, -1 is passed to ClassDurationChoice.Create;
         // otherwise the stored ClassMinutes is passed. 240 is passed as the second argument.
-        var duration = ClassDurationChoice.Create(snapshot.Config.PermanentClassOnStartup ? -1 : snapshot.Config.ClassMinutes, 240);
+        var duration = ClassDurationChoice.Create(snapshot.Config.PermanentClassOnStartup ? ClassDuration.Permanent : snapshot.Config.ClassMinutes, 240);
         duration.Name = "StartupClassDuration";
         duration.Margin = new Thickness(0, 0, 0, 12);
         startup.Children.Add(duration);

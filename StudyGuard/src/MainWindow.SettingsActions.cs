@@ -392,7 +392,7 @@ namespace StudyGuard
                     // unchanged. Any other value turns the permanent class off and stores the
                     // minutes, so choosing 45 sets the permanent flag to false and ClassMinutes to
                     // 45.
-                    config.PermanentClassOnStartup = minutes == -1;
+                    config.PermanentClassOnStartup = minutes == ClassDuration.Permanent;
                     if (!config.PermanentClassOnStartup) config.ClassMinutes = minutes;
                 }
             }

@@ -94,7 +94,7 @@ namespace StudyGuard
                     {
                         // -1 encodes a permanent class on startup. Otherwise the saved value is
                         // ClassMinutes.
-                        savedDuration=window.snapshot.Config.PermanentClassOnStartup?-1:window.snapshot.Config.ClassMinutes;
+                        savedDuration=window.snapshot.Config.PermanentClassOnStartup?ClassDuration.Permanent:window.snapshot.Config.ClassMinutes;
                         // The selected index is read before the source is cleared. Items are
                         // removed from the source before being added to duration, so no item sits
                         // in two collections.
