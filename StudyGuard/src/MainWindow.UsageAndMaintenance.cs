@@ -71,7 +71,7 @@ namespace StudyGuard
 
         private sealed partial class SimpleLearningSettings
         {
-            public void Clear()
+            public void RefreshSimpleLearningFromSnapshot()
             {
                 // Stays true only while controls are reset from the snapshot, and is cleared in
                 // finally.
