@@ -22,7 +22,7 @@ namespace StudyGuard {
             await Task.FromResult(0);
         }
 
-        private async void PasswordLegacy(object s, RoutedEventArgs e) {
+        private async void ChangePassword_Click(object sender, RoutedEventArgs e) {
             await AsParent(delegate { return PasswordAsync(); });
         }
 
