@@ -88,7 +88,7 @@ namespace StudyGuard {
             // Cloud vision is turned off only when pruning emptied a previously non-empty list and
             // browser vision is off.
             if (cloudApps > 0 && config.CloudVisionAppIds.Count == 0 && !config.CloudVisionBrowser) config.CloudVisionEnabled = false;
-            GuardRequest updateCommand = new GuardRequest { Command = "saveConfig", Token = token, Config = config }; GuardResponse response = await SendAsync(updateCommand);
+            GuardResponse response = await SendAsync(new GuardRequest { Command = "saveConfig", Token = token, Config = config });
             if (Accept(response)) { stateRevision++; AfterConfigSaved(message); }
         }
     }
