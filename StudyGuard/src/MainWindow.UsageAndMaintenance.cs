@@ -109,7 +109,7 @@ namespace StudyGuard
             }
         }
 
-        async void ShowClassroomRecords()
+        async void ShowClassroomCheck()
         {
             if(preview){Notice("预览不扫描本机软件，也不访问学习网站。",false);return;}
             // Inspect runs on a pool thread against a cloned config. The dialog opens after the

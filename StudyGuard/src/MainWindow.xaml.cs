@@ -413,7 +413,7 @@ public sealed partial class MainWindow : Window
         StackPanel body = new StackPanel();
         WrapPanel actions = new WrapPanel();
         actions.Children.Add(ActionButton("检查更新", async () => await CheckUpdatesAsync(), false));
-        actions.Children.Add(ActionButton("课前检查", ShowClassroomRecords, false));
+        actions.Children.Add(ActionButton("课前检查", ShowClassroomCheck, false));
         actions.Children.Add(ActionButton("选择学习工具", async () => await FinishDeviceLearningSetup(true), false));
         actions.Children.Add(ActionButton("修复安装", StartSimpleRepair, false));
         actions.Children.Add(ActionButton("卸载", async () => await OpenSimpleUninstall(), false));
