@@ -98,7 +98,7 @@ namespace StudyGuard
                         // The selected index is read before the source is cleared. Items are
                         // removed from the source before being added to duration, so no item sits
                         // in two collections.
-                        var source=ClassDurationChoice.Create(savedDuration,4*60.0); int selected=source.SelectedIndex; var items=source.Items.Cast<object>().ToArray(); source.Items.Clear();
+                        var source=ClassDurationChoice.Create(savedDuration,240); int selected=source.SelectedIndex; var items=source.Items.Cast<object>().ToArray(); source.Items.Clear();
                         duration.Items.Clear(); foreach(var item in items)duration.Items.Add(item); duration.SelectedIndex=selected;
                     }
                 } finally{refreshLearning=false;}
