@@ -316,12 +316,12 @@ public sealed partial class MainWindow : Window
     // ---------- 页面按钮 ----------
     private Task OnClassAsync() => ParentAction("startClass", selectedMinutes, "学习已开始。");
     private Task OnClassEndAsync() => ParentAction("endClass", 0, "学习已结束。");
-    private Task OnClassAfter() => ParentAction("unlock", 0, "电脑已解锁。");
+    private Task OnUnlockAsync() => ParentAction("unlock", 0, "电脑已解锁。");
     private Task OnParentLockAsync() => ParentAction("lock", 0, "电脑已锁定。");
-    private Task OnAddAppAsync() => AddApp(null, false, null);
+    private Task OnAddAppAsync() => EditApp(null, false, null);
     private Task OnAddSiteAsync() => EditSite(null, false);
-    private void OnToggleApp(AppRule app) => _ = AddApp(app, false, null);
-    private void OnToggleSite(SiteRule site) => _ = EditSite(site, false);
+    private void OnEditApp(AppRule app) => _ = EditApp(app, false, null);
+    private void OnEditSite(SiteRule site) => _ = EditSite(site, false);
     private Task OnRemoveAppAsync(AppRule app) => RemoveApp(app);
     private Task OnRemoveSiteAsync(SiteRule site) => RemoveSite(site);
     private void OnExtendApp(AppRule app, int minutes) => _ = QuickAccess(app.Id, false, minutes);
@@ -413,7 +413,7 @@ public sealed partial class MainWindow : Window
         StackPanel body = new StackPanel();
         WrapPanel actions = new WrapPanel();
         actions.Children.Add(ActionButton("检查更新", async () => await CheckUpdatesAsync(), false));
-        actions.Children.Add(ActionButton("课前检查", ShowClassroomRecords, false));
+        actions.Children.Add(ActionButton("课前检查", ShowClassroomCheck, false));
         actions.Children.Add(ActionButton("选择学习工具", async () => await FinishDeviceLearningSetup(true), false));
         actions.Children.Add(ActionButton("修复安装", StartSimpleRepair, false));
         actions.Children.Add(ActionButton("卸载", async () => await OpenSimpleUninstall(), false));
@@ -523,7 +523,7 @@ public sealed partial class MainWindow : Window
     }
 
     // ---------- 添加学习应用 ----------
-    private async Task AddApp(AppRule? existing, bool temporary, InstalledApplication? suggested)
+    private async Task EditApp(AppRule? existing, bool temporary, InstalledApplication? suggested)
     {
         await AsParent(async () =>
         {
@@ -537,8 +537,8 @@ public sealed partial class MainWindow : Window
             form.EndAdvanced();
             form.AddButton("浏览这台电脑…", () =>
             {
-                var d = new OpenFileDialog { Filter = "程序 (*.exe)|*.exe|所有文件|*.*", CheckFileExists = false };
-                if (d.ShowDialog(this) == true) path.Text = d.FileName;
+                var dialog = new OpenFileDialog { Filter = "程序 (*.exe)|*.exe|所有文件|*.*", CheckFileExists = false };
+                if (dialog.ShowDialog(this) == true) path.Text = dialog.FileName;
             });
             // The list order sets the mapping used here and when saving: 0 is meeting, 1 is
             // compiler and 2 is everything else. An existing Kind of "custom", or any unknown

@@ -320,11 +320,11 @@ public sealed partial class MainWindow : Window
         if (!unavailable && !snapshot.Maintenance)
         {
             // The handler is chosen from the locked and learning values captured by this draw.
-            // Locked runs OnClassAfter, resting runs OnClassAsync, and learning runs
+            // Locked runs OnUnlockAsync, resting runs OnClassAsync, and learning runs
             // OnClassEndAsync. The page must be redrawn after a mode change so the label and
             // handler agree.
             var primary = ActionButton(locked ? "解锁电脑" : learning ? "结束学习" : "开始学习",
-                async () => await (locked ? OnClassAfter() : !learning ? OnClassAsync() : OnClassEndAsync()), true);
+                async () => await (locked ? OnUnlockAsync() : !learning ? OnClassAsync() : OnClassEndAsync()), true);
             primary.Name = "PrimaryLearningAction";
             primary.FontSize = 17;
             primary.MinWidth = 210;
@@ -394,7 +394,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private string SelectedEndText()
     {
-        if (selectedMinutes == -1) return "永久：由家长手动结束，重启后仍保持限制。";
+        if (selectedMinutes == ClassDuration.Permanent) return "永久：由家长手动结束，重启后仍保持限制。";
         return "本次学习 " + ClassDuration.Label(selectedMinutes) +
             " · 到时" + SimpleAfterClass(snapshot.Config.AfterClassMode);
     }
@@ -456,8 +456,8 @@ public sealed partial class MainWindow : Window
             appStack.Children.Add(AllowedRow("软件", entry.Name,
                 (entry.Kind == "meeting" ? "会议工具" : entry.Kind == "compiler" ? "编程工具" : "学习应用") + ExpiryLabel(entry.ExpiresUtc),
                 entry.Enabled && PolicyRules.IsNotExpired(entry.ExpiresUtc), exception,
-                () => OnToggleApp(entry), () => _ = OnRemoveAppAsync(entry),
-                days => OnExtendApp(entry, days), null, entry.Path));
+                () => OnEditApp(entry), () => _ = OnRemoveAppAsync(entry),
+                minutes => OnExtendApp(entry, minutes), null, entry.Path));
         }
         // The placeholder appears only when the list is truly empty, not when every entry is
         // disabled.
@@ -477,8 +477,8 @@ public sealed partial class MainWindow : Window
             bool exception = MonitorRules.BlocksSite("https://" + site.Host, snapshot.Config);
             siteStack.Children.Add(AllowedRow("网站", site.Name, site.Host + ExpiryLabel(site.ExpiresUtc),
                 site.Enabled && PolicyRules.IsNotExpired(site.ExpiresUtc), exception,
-                () => OnToggleSite(site), () => _ = OnRemoveSiteAsync(site),
-                days => OnExtendSite(site, days), () => _ = OnEditWebsiteAsync(site), site.Host));
+                () => OnEditSite(site), () => _ = OnRemoveSiteAsync(site),
+                minutes => OnExtendSite(site, minutes), () => _ = OnEditWebsiteAsync(site), site.Host));
         }
         if (snapshot.Config.Sites.Count == 0)
             siteStack.Children.Add(Empty("还没有允许的网站", "添加做题网站，例如 gespoj.com 或 luogu.com.cn。"));
@@ -514,10 +514,10 @@ public sealed partial class MainWindow : Window
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grid.Children.Add(Text(title + "  ·  " + count + " 个", 19, Ink,
             FontWeights.SemiBold, new Thickness(0, 8, 10, 0)));
-        Button add2 = ActionButton(button, add, true);
-        add2.Margin = new Thickness(0);
-        Grid.SetColumn(add2, 1);
-        grid.Children.Add(add2);
+        Button addButton = ActionButton(button, add, true);
+        addButton.Margin = new Thickness(0);
+        Grid.SetColumn(addButton, 1);
+        grid.Children.Add(addButton);
         return grid;
     }
 }
